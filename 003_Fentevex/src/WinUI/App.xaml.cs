@@ -1,0 +1,32 @@
+#pragma warning disable CS1591
+
+using Microsoft.UI.Xaml;
+
+// To learn more about WinUI, the WinUI project structure,
+// and more about our project templates, see: http://aka.ms/winui-project-info.
+
+namespace Fentevex.WinUI
+{
+    /// <summary>
+    /// Provides application-specific behavior to supplement the default Application class.
+    /// </summary>
+    public partial class App : MauiWinUIApplication
+    {
+        /// <summary>
+        /// Initializes the singleton application object.  This is the first line of authored code
+        /// executed, and as such is the logical equivalent of main() or WinMain().
+        /// </summary>
+        public App()
+        {
+            // Loads the XAML resources declared in App.xaml.
+            this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// Builds the MAUI app through the shared MauiProgram, so services are registered in one
+        /// place.
+        /// </summary>
+        protected override Microsoft.Maui.Hosting.MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+    }
+
+}
