@@ -84,7 +84,7 @@ public static class DemoData
         // Weight — averaged, a slow downward drift.
         var weight = Category(Pick(german: "Gewicht", englishText: "Weight"), "scale", "teal",
             [new FieldDto(Guid.NewGuid(), Pick(german: "Gewicht", englishText: "Weight"), FieldType.Number, "kg", 1, Aggregation.Average)],
-            GoalDirection.AtMost, 80m, PeriodUnit.Week, ChartKind.Line, new ReminderDto(ReminderFrequency.None, new LocalTime(7, 30)));
+            GoalDirection.AtMost, 80m, PeriodUnit.Week, ChartKind.Line, new ReminderDto(ReminderFrequency.Daily, new LocalTime(7, 30)));
 
         var kilograms = 86.4;
         // Steps of 1 or 2 days; today itself never gets a weight entry.
@@ -116,7 +116,7 @@ public static class DemoData
         // A yes/no flag field, counted per week.
         var meat = Category(Pick(german: "Fleisch gegessen", englishText: "Ate meat"), "beef", "red",
             [new FieldDto(Guid.NewGuid(), Pick(german: "Fleisch gegessen", englishText: "Ate meat"), FieldType.YesNo, null, 0, Aggregation.Sum)],
-            GoalDirection.AtMost, 2m, PeriodUnit.Week, ChartKind.Bar, new ReminderDto(ReminderFrequency.None, new LocalTime(20, 30)));
+            GoalDirection.AtMost, 2m, PeriodUnit.Week, ChartKind.Bar, new ReminderDto(ReminderFrequency.Daily, new LocalTime(20, 30)));
 
         for (var date = today.PlusDays(-56); date < today; date = date.PlusDays(1))
         {
@@ -128,7 +128,7 @@ public static class DemoData
         // Weekly step goal.
         var steps = Category(Pick(german: "Schritte", englishText: "Steps"), "footprints", "green",
             [new FieldDto(Guid.NewGuid(), Pick(german: "Schritte", englishText: "Steps"), FieldType.Number, null, 0, Aggregation.Sum)],
-            GoalDirection.AtLeast, 70000m, PeriodUnit.Week, ChartKind.Column, new ReminderDto(ReminderFrequency.None, new LocalTime(21, 0)));
+            GoalDirection.AtLeast, 70000m, PeriodUnit.Week, ChartKind.Column, new ReminderDto(ReminderFrequency.Daily, new LocalTime(21, 0)));
 
         for (var date = today.PlusDays(-80); date < today; date = date.PlusDays(1))
         {

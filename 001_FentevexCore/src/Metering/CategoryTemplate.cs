@@ -64,7 +64,7 @@ public sealed record CategoryTemplate(
             Key: "meat", Icon: "beef", Color: "red",
             Fields: [new TemplateField("eaten", FieldType.YesNo)],
             GoalDirection: Metering.GoalDirection.AtMost, GoalTarget: 2,
-            Period: PeriodUnit.Week, Chart: ChartKind.Calendar,
+            Period: PeriodUnit.Week, Chart: ChartKind.Bar,
             Reminder: new ReminderDto(ReminderFrequency.Daily, new LocalTime(20, 30), null, null)),
         new(
             Key: "expenses", Icon: "wallet", Color: "slate",

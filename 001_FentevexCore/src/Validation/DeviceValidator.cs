@@ -19,7 +19,7 @@ public static class DeviceValidator
 
         switch (request.Platform)
         {
-            case DevicePlatform.Ios or DevicePlatform.Android:
+            case DevicePlatform.iOS or DevicePlatform.Android:
                 // A native registration names its device with a token alone. A
                 // browser subscription has no such token; handing one over as well
                 // would let a device be addressed two different ways at once.
