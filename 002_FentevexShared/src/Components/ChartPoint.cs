@@ -1,4 +1,4 @@
 namespace Fentevex.Shared.Components;
 
 /// <summary>One point on an analytics chart.</summary>
-public sealed record ChartPoint(string Label, double? Y, string Tooltip, string Text, string? Color = null);
+public sealed record ChartPoint(string Label, double? Y, string Tooltip, string Text, string? Color = null, bool IsSummary = false);

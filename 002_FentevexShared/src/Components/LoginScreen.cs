@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using Fentevex.Shared.Brand;
 using Fentevex.Shared.Localization;
 using Fentevex.Shared.Services;
 

@@ -10,7 +10,7 @@ using Syncfusion.Blazor.Charts;
 namespace Fentevex.Shared.Components;
 
 /// <summary>
-/// Charts a list of metric points as a Syncfusion cartesian chart, or as a pie or donut.
+/// Charts a list of metric points as a Syncfusion cartesian chart, or as a pie or doughnut.
 /// </summary>
 public class MetricChart : ComponentBase, IDisposable
 {
@@ -66,7 +66,7 @@ public class MetricChart : ComponentBase, IDisposable
 	/// <summary>
 	/// Whether the points carry their own colour.
 	/// </summary>
-	private bool UsesPointColors => Kind is ChartKind.Column or ChartKind.HorizontalBar;
+	private bool UsesPointColors => Kind is ChartKind.Column or ChartKind.Bar;
 
 	/// <summary>
 	/// Whether each point gets a visible dot: always on the line-like kinds, and on the others
@@ -74,12 +74,12 @@ public class MetricChart : ComponentBase, IDisposable
 	/// </summary>
 	private bool ShowMarkers => Kind switch
 	{
-		ChartKind.Line or ChartKind.StackedBar or
-		ChartKind.SplineArea or ChartKind.StackedColumn => true,
+		ChartKind.Line or ChartKind.StepLine or
+		ChartKind.Area or ChartKind.Scatter => true,
 		_ => Points.Count(static p => !p.IsSummary) <= 1
 	};
 
-	private double Radius => Kind is ChartKind.Column or ChartKind.HorizontalBar ? 4 : 0;
+	private double Radius => Kind is ChartKind.Column or ChartKind.Bar ? 4 : 0;
 
 	/// <summary>
 	/// The bottom corners of a bar stay square.
@@ -100,7 +100,7 @@ public class MetricChart : ComponentBase, IDisposable
 			var nonNegative = Points.All(static p => p.Y is null or >= 0);
 			// Column, bar and spline charts with no negative value start at zero, so the bars keep
 			// a common baseline; every other case falls through to the goal rule below.
-			if (Kind is ChartKind.Column or ChartKind.HorizontalBar or ChartKind.Spline && nonNegative)
+			if (Kind is ChartKind.Column or ChartKind.Bar or ChartKind.Spline && nonNegative)
 			{
 				return 0;
 			}
@@ -170,24 +170,24 @@ public class MetricChart : ComponentBase, IDisposable
 	/// </summary>
 	private string AxisFormat => Field?.Type switch
 	{
-		FieldType.Integer => "N0",
+		FieldType.YesNo => "N0",
 		FieldType.Number => "N1",
 		_ when Points.Any(static p => p.Y is { } v && Math.Abs(v) < 10 && v != Math.Floor(v)) => "N1",
 		_ => "N0"
 	};
 
 	/// <summary>
-	/// Pie and Donut never reach this switch, because BuildRenderTree draws them as an accumulation
+	/// Pie and Doughnut never reach this switch, because BuildRenderTree draws them as an accumulation
 	/// chart instead.
 	/// </summary>
 	private ChartSeriesType SeriesType => Kind switch
 	{
-		ChartKind.HorizontalBar => ChartSeriesType.Bar,
+		ChartKind.Bar => ChartSeriesType.Bar,
 		ChartKind.Line => ChartSeriesType.Line,
-		ChartKind.StackedBar => ChartSeriesType.StackingBar100,
+		ChartKind.StepLine => ChartSeriesType.StepLine,
 		ChartKind.Spline => ChartSeriesType.Spline,
-		ChartKind.SplineArea => ChartSeriesType.SplineArea,
-		ChartKind.StackedColumn => ChartSeriesType.StackingColumn100,
+		ChartKind.Area => ChartSeriesType.Area,
+		ChartKind.Scatter => ChartSeriesType.Scatter,
 		_ => ChartSeriesType.Column
 	};
 
@@ -264,7 +264,7 @@ public class MetricChart : ComponentBase, IDisposable
 			return;
 		}
 
-		if (Kind is ChartKind.Pie or ChartKind.Donut)
+		if (Kind is ChartKind.Pie or ChartKind.Doughnut)
 		{
 			builder.OpenComponent<SfAccumulationChart>(3);
 			builder.AddComponentParameter(4, "Theme", P.ChartTheme);
@@ -287,7 +287,7 @@ public class MetricChart : ComponentBase, IDisposable
 		builder.AddComponentParameter(14, "Width", "100%");
 		builder.AddComponentParameter(15, "EnableAnimation", false);
 		// A horizontal bar is the column series drawn with its axes swapped.
-		builder.AddComponentParameter(16, "IsTransposed", Kind == ChartKind.HorizontalBar);
+		builder.AddComponentParameter(16, "IsTransposed", Kind == ChartKind.Bar);
 		builder.AddAttribute(17, "ChildContent", (RenderFragment)BuildChartContent);
 		builder.SetKey(Key);
 		builder.CloseComponent();
@@ -311,7 +311,7 @@ public class MetricChart : ComponentBase, IDisposable
 			// Without KeepPointColors, every slice's colour comes from the palette set in Slices.
 			series.AddComponentParameter(8, "PointColorMapping", "Color");
 			series.AddComponentParameter(9, "TooltipMappingName", "Tooltip");
-			series.AddComponentParameter(10, "InnerRadius", Kind == ChartKind.Donut ? "58%" : "0%");
+			series.AddComponentParameter(10, "InnerRadius", Kind == ChartKind.Doughnut ? "58%" : "0%");
 			series.AddComponentParameter(11, "Radius", "80%");
 			series.AddAttribute(12, "ChildContent", (RenderFragment)(slice =>
 			{
@@ -525,7 +525,7 @@ public class MetricChart : ComponentBase, IDisposable
 
 		// A single trend point cannot draw a line, and the trend is never drawn on a transposed
 		// bar chart.
-		if (Trend is { Count: > 1 } && Kind != ChartKind.HorizontalBar)
+		if (Trend is { Count: > 1 } && Kind != ChartKind.Bar)
 		{
 			builder.OpenComponent<ChartSeries>(31);
 			builder.AddComponentParameter(32, "DataSource", (IEnumerable<object>)Trend);

@@ -24,9 +24,9 @@ public partial class StatusChip
     string IconName => State switch
     {
         GoalState.OnTrack     => "check",
-        GoalState.Behind      => "trending-up",
-        GoalState.OutsideBand => "alert",
-        GoalState.Off         => "x",
+        GoalState.AtRisk      => "alert",
+        GoalState.Missed      => "x",
+        GoalState.Achieved    => "trophy",
         _                     => "minus",
     };
 }

@@ -133,7 +133,7 @@ public sealed class ErrorReporter
     public void ReportCrash(Exception exception)
     {
         // Queued first so the saved snapshot includes the crash itself.
-        Report(ClientLogLevel.Crash, "Crash", exception.Message, exception);
+        Report(ClientLogLevel.Critical, "Crash", exception.Message, exception);
 
         try
         {
@@ -402,7 +402,7 @@ public sealed class ErrorReporter
         }
         else
         {
-            Report(ClientLogLevel.Crash, "AppDomain", exception.Message, exception);
+            Report(ClientLogLevel.Critical, "AppDomain", exception.Message, exception);
         }
     }
 

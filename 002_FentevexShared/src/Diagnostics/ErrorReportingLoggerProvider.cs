@@ -18,7 +18,7 @@ public sealed class ErrorReportingLoggerProvider(ErrorReporter reporter) : ILogg
     /// <summary>Low level noise stays on the diagnostic device, not the product transport.</summary>
     internal static LogLevel MinimumLevel(string category) => category switch
     {
-        "Fentevex" or ['M', 'o', 't', '.', ..] => LogLevel.Warning,
+        "Fentevex" or ['F', 'e', 'n', 't', 'e', 'v', 'e', 'x', '.', ..] => LogLevel.Warning,
         var _ when category.StartsWith("System.Net.Http", StringComparison.Ordinal) => LogLevel.None,
         var _ => LogLevel.Error,
     };
@@ -53,7 +53,7 @@ public sealed class ErrorReportingLoggerProvider(ErrorReporter reporter) : ILogg
             reporter.Report(logLevel switch
             {
                 LogLevel.Warning => ClientLogLevel.Warning,
-                LogLevel.Critical => ClientLogLevel.Crash,
+                LogLevel.Critical => ClientLogLevel.Critical,
                 var _ => ClientLogLevel.Error,
             }, category, message, exception);
         }

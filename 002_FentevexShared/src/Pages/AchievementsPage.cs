@@ -53,7 +53,7 @@ public class AchievementsPage : ComponentBase, IDisposable
                 // Only categories with a goal get a goal streak; null means there is no goal, and
                 // the row shows nothing for it.
                 int? goal = c.Goal is null ? null
-                    : GoalEvaluator.Streak(GoalEvaluator.History(c, entries, now));
+                    : GoalEvaluator.Streak(GoalEvaluator.History(c, entries, now, 36));
                 return (Category: c, Streak: streak, GoalStreak: goal);
             })
             .Where(s => s.Streak.Longest > 0)

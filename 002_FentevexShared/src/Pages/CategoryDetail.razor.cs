@@ -826,7 +826,7 @@ public class CategoryDetail : ComponentBase, IDisposable
                         builder.CloseElement();
                     }
 
-                    builder.AddContent(435, field.Type == FieldType.Toggle
+                    builder.AddContent(435, field.Type == FieldType.YesNo
                         ? (value == 1 ? this.L["Common_Yes"] : this.L["Common_No"]).Value
                         : Display.Value(field, value));
                     builder.CloseElement();
@@ -983,7 +983,7 @@ public class CategoryDetail : ComponentBase, IDisposable
         // Meter fields store readings, not amounts. The amount used between two readings is shown
         // on the entry that closes the interval, and every drop in the readings is counted for the
         // warning notice.
-        if (this.selectedField is { Type: FieldType.Meter } meter)
+        if (this.selectedField is { Type: FieldType.MeterReading } meter)
         {
             var readings = Series.Readings(meter, entries);
             this.decreases = Series.Decreases(readings).Count;
@@ -1064,8 +1064,8 @@ public class CategoryDetail : ComponentBase, IDisposable
         // A toggle field drawn as pie or donut is shown as one yes slice and one no slice over all
         // answered entries, not per period. It replaces the period points built above and turns
         // off drill-down in DrillDownAsync.
-        this.yesNoPie = this.selectedField is { Type: FieldType.Toggle }
-            && this.category.Chart is ChartKind.Pie or ChartKind.Donut;
+        this.yesNoPie = this.selectedField is { Type: FieldType.YesNo }
+            && this.category.Chart is ChartKind.Pie or ChartKind.Doughnut;
         if (this.yesNoPie)
         {
             var field = this.selectedField!;
@@ -1105,7 +1105,7 @@ public class CategoryDetail : ComponentBase, IDisposable
         var fit = LinearTrend.Fit([.. values.Select(x => ((double)x.Number, (double)x.Index.Value!.Value))]);
         // A trend is drawn only for three or more complete periods, and never on pie or donut
         // charts.
-        if (fit is not null && values.Count >= 3 && this.category.Chart is not (ChartKind.Pie or ChartKind.Donut))
+        if (fit is not null && values.Count >= 3 && this.category.Chart is not (ChartKind.Pie or ChartKind.Doughnut))
         {
             var trend = new List<ChartPoint>();
             var firstKnown = this.periods.FindIndex(p => p.Value is not null);
@@ -1152,7 +1152,7 @@ public class CategoryDetail : ComponentBase, IDisposable
     /// </summary>
     private double? Scale(decimal? value) => value is null
         ? null
-        : (double)(this.selectedField?.Type == FieldType.DurationField ? decimal.Round(value.Value / 60m, 2) : value.Value);
+        : (double)(this.selectedField?.Type == FieldType.Duration ? decimal.Round(value.Value / 60m, 2) : value.Value);
 
     private decimal? ConsumptionOf(EntryDto entry)
         => this.consumptions.TryGetValue(entry.Id, out var amount) ? amount : null;

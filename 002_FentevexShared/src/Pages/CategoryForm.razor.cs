@@ -35,15 +35,15 @@ public partial class CategoryForm : ComponentBase
         /// <summary>
         /// Currency falls back to "€" and always saves 2 decimals; only Float and Meter keep the
         /// chosen decimals; aggregation is only kept for Float, Currency and Timer, others save
-        /// Aggregation.None.
+        /// Aggregation.Sum.
         /// </summary>
         public FieldDto ToDto() => new(
             Id,
             Name.Trim(),
             Type,
-            Type == FieldType.Currency && string.IsNullOrWhiteSpace(Unit) ? "€" : Unit?.Trim(),
-            Type is FieldType.Float or FieldType.Meter ? Decimals : Type == FieldType.Currency ? 2 : 0,
-            Type is FieldType.Float or FieldType.Currency or FieldType.Timer ? Aggregation : Aggregation.None);
+            Type == FieldType.Money && string.IsNullOrWhiteSpace(Unit) ? "€" : Unit?.Trim(),
+            Type is FieldType.Number or FieldType.MeterReading ? Decimals : Type == FieldType.Money ? 2 : 0,
+            Type is FieldType.Number or FieldType.Money or FieldType.Duration ? Aggregation : Aggregation.Sum);
     }
 
     private sealed class FormModel
@@ -52,13 +52,13 @@ public partial class CategoryForm : ComponentBase
 
         public string? Description { get; set; }
 
-        public string? Icon { get; set; }
+        public string? Icon { get; set; } = IconCatalog.Default;
 
-        public string? Color { get; set; }
+        public string? Color { get; set; } = ColorCatalog.Default;
 
         public bool NoteOnly { get; set; }
 
-        public List<FieldModel> Fields { get; set; } = null!;
+        public List<FieldModel> Fields { get; set; } = [new FieldModel()];
 
         public bool HasGoal { get; set; }
 
@@ -166,7 +166,7 @@ public partial class CategoryForm : ComponentBase
             }).ToList(),
             HasGoal = existing.Goal is not null,
             GoalFieldId = existing.Goal?.FieldId ?? existing.Fields.FirstOrDefault()?.Id ?? Guid.Empty,
-            GoalDirection = existing.Goal?.Direction ?? GoalDirection.Reach,
+            GoalDirection = existing.Goal?.Direction ?? GoalDirection.AtLeast,
             GoalTarget = existing.Goal?.Target,
             GoalPeriod = existing.Goal?.Period ?? existing.Period,
             WarnOnGoalRisk = existing.WarnOnGoalRisk,
@@ -196,6 +196,41 @@ public partial class CategoryForm : ComponentBase
         choosingTemplate = false;
     }
 
+    /// <summary>
+    /// Fills the form from a template the way the edit path fills it from a category: the name and the
+    /// value names come from the template's texts.
+    /// </summary>
+    private void ApplyTemplate(CategoryTemplate template)
+    {
+        model = new FormModel
+        {
+            Name = L[$"Template_{template.Key}_Name"].Value,
+            Icon = template.Icon,
+            Color = template.Color,
+            Fields = template.Fields.Select(f => new FieldModel
+            {
+                Name = L[$"Template_{template.Key}_{f.NameKey}"].Value,
+                Type = f.Type,
+                Unit = f.Unit,
+                Decimals = f.Decimals,
+                Aggregation = f.Aggregation,
+            }).ToList(),
+            HasGoal = template.GoalDirection is not null,
+            GoalDirection = template.GoalDirection ?? GoalDirection.AtLeast,
+            GoalTarget = template.GoalTarget,
+            GoalPeriod = template.Period,
+            HasReminder = template.Reminder is not null,
+            Frequency = template.Reminder?.Frequency ?? ReminderFrequency.Daily,
+            Time = template.Reminder?.Time ?? new LocalTime(19, 0),
+            DayOfWeek = template.Reminder?.DayOfWeek ?? IsoDayOfWeek.Sunday,
+            DayOfMonth = template.Reminder?.DayOfMonth ?? 1,
+            Chart = template.Chart,
+            Period = template.Period,
+        };
+        model.GoalFieldId = model.Fields[0].Id;
+        choosingTemplate = false;
+    }
+
     private void SetNoteOnly(bool noteOnly)
     {
         model.NoteOnly = noteOnly;
@@ -211,8 +246,8 @@ public partial class CategoryForm : ComponentBase
     {
         field.Type = type;
         // Aggregation is reset because the set of allowed aggregations depends on the type.
-        field.Aggregation = Aggregation.None;
-        if (type == FieldType.Currency && string.IsNullOrWhiteSpace(field.Unit))
+        field.Aggregation = Aggregation.Sum;
+        if (type == FieldType.Money && string.IsNullOrWhiteSpace(field.Unit))
         {
             field.Unit = "€";
         }
@@ -244,10 +279,10 @@ public partial class CategoryForm : ComponentBase
 
     private static string TypeIcon(FieldType type) => type switch
     {
-        FieldType.Currency => "wallet",
-        FieldType.Integer => "check",
-        FieldType.Timer => "timer",
-        FieldType.Meter => "gauge",
+        FieldType.Money => "wallet",
+        FieldType.YesNo => "check",
+        FieldType.Duration => "timer",
+        FieldType.MeterReading => "gauge",
         _ => "activity",
     };
 

@@ -149,8 +149,8 @@ public static class Display
   /// </summary>
   public static string AggregationLabel(IStringLocalizer<AppStrings> l, FieldDto? field) =>
     field is null ? l["Aggregation_Count"].Value
-    : field.Type == FieldType.Checkbox ? l["Aggregation_YesCount"].Value
-    : field.Type == FieldType.Duration ? l["Aggregation_Consumption"].Value
+    : field.Type == FieldType.YesNo ? l["Aggregation_YesCount"].Value
+    : field.Type == FieldType.MeterReading ? l["Aggregation_Consumption"].Value
     : l["Aggregation_" + field.EffectiveAggregation].Value;
 
   /// <summary>A goal's state, as a short phrase, and the UI's text color for it.</summary>
