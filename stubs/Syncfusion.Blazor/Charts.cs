@@ -61,7 +61,8 @@ namespace Syncfusion.Blazor.Charts
         protected override void Draw(RenderTreeBuilder builder)
         {
             var series = Series.Where(s => s.DataSource is not null).ToList();
-            var labels = series.SelectMany(s => s.DataSource!.Select(p => Read(p, s.XName)?.ToString() ?? "")).Distinct().ToList();
+            // The category axis is the first series' points in order; the others are placed by label.
+            var labels = series.Take(1).SelectMany(s => s.DataSource!.Select(p => Read(p, s.XName)?.ToString() ?? "")).ToList();
             var values = series.SelectMany(s => s.DataSource!.Select(p => Number(Read(p, s.YName)))).OfType<double>()
                 .Concat(Striplines.Select(l => l.Start)).ToList();
             var bars = series.Any(s => s.Type is ChartSeriesType.Column or ChartSeriesType.Bar);
@@ -156,7 +157,7 @@ namespace Syncfusion.Blazor.Charts
             Func<int, double, (double X, double Y)> at, double zero, double slot)
         {
             var points = series.DataSource!.Select((item, index) => (item, index,
-                slot: labels.IndexOf(Read(item, series.XName)?.ToString() ?? ""),
+                slot: series.DataSource!.Count() == labels.Count ? index : labels.IndexOf(Read(item, series.XName)?.ToString() ?? ""),
                 y: Number(Read(item, series.YName)))).ToList();
 
             builder.OpenElement(30, "g");
@@ -169,7 +170,7 @@ namespace Syncfusion.Blazor.Charts
             if (!isBar && series.Type != ChartSeriesType.Scatter)
             {
                 builder.OpenElement(33, "path");
-                builder.AddAttribute(34, "d", Path(series.Type, points.Select(p => p.y is { } y ? at(p.slot, y) : ((double, double)?)null).ToList(), at, zero));
+                builder.AddAttribute(34, "d", Path(series.Type, points.Select(p => p.y is { } y && p.slot >= 0 ? at(p.slot, y) : ((double, double)?)null).ToList(), at, zero));
                 var filled = series.Type is ChartSeriesType.Area or ChartSeriesType.SplineArea;
                 builder.AddAttribute(35, "fill", filled ? series.Fill : "none");
                 builder.AddAttribute(36, "stroke", filled ? series.Border?.Color ?? series.Fill : series.Fill);
@@ -180,7 +181,7 @@ namespace Syncfusion.Blazor.Charts
 
             foreach (var (item, index, slotIndex, value) in points)
             {
-                if (value is not { } y)
+                if (value is not { } y || slotIndex < 0)
                 {
                     continue;
                 }

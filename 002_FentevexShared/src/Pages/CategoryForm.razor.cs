@@ -314,7 +314,7 @@ public partial class CategoryForm : ComponentBase
         // A new category sorts after all existing ones.
         var draft = new CategoryDto(
             existing?.Id ?? Guid.NewGuid(),
-            model.Name!.Trim(),
+            model.Name?.Trim() ?? string.Empty,
             string.IsNullOrWhiteSpace(model.Description) ? null : model.Description.Trim(),
             model.Icon,
             model.Color,

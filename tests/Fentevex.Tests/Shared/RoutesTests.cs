@@ -1,23 +1,155 @@
 using Bunit;
+using Fentevex.Core.Metering;
+using Fentevex.Shared.Services;
+using Fentevex.Tests.Core;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using NodaTime;
 
 namespace Fentevex.Tests.Shared;
 
+/// <summary>Each page's job, from the root component as the app shows it.</summary>
 public class RoutesTests
 {
+    private static readonly LocalDate Today = AppHost.Start.InUtc().Date;
+
+    private static async Task<AppHost> Seeded(params (CategoryDto Category, IEnumerable<EntryDto> Entries)[] data)
+    {
+        var host = new AppHost();
+        await host.Store.LoadAsync(host.Accounts.State.Id!);
+        foreach (var (category, entries) in data)
+        {
+            await host.Store.SaveCategoryAsync(category);
+            foreach (var entry in entries)
+                await host.Store.SaveEntryAsync(entry);
+        }
+
+        return host;
+    }
+
+    private static string Address(AppHost host) => host.Services.GetRequiredService<NavigationManager>().Uri;
+
     [Fact]
     public async Task Unknown_address_shows_the_not_found_page()
     {
         await using var host = new AppHost();
         var app = host.Open("no/such/page");
         app.WaitForAssertion(() => Assert.Contains("NotFound_Title", app.Find("h1").TextContent));
+        Assert.Equal("", app.Find(".empty-state a").GetAttribute("href"));
+    }
+
+    [Fact]
+    public async Task Signed_out_shows_the_login_screen_and_signs_in()
+    {
+        await using var host = new AppHost();
+        host.Accounts.State = AccountState.Anonymous;
+        var app = host.Render<Fentevex.Shared.Routes>();
+        app.WaitForAssertion(() => app.Find(".welcome .btn-primary").Click());
+        app.WaitForAssertion(() => Assert.True(host.Store.IsLoaded));
+        Assert.Empty(app.FindAll(".welcome"));
     }
 
     [Fact]
     public async Task Dashboard_lists_categories_and_due_reminders()
     {
-        await using var host = new AppHost();
+        var walks = Make.Category(name: "Walks", reminder: new ReminderDto(ReminderFrequency.Daily, new LocalTime(8, 0)));
+        var weight = Make.Category(Make.Field(aggregation: Aggregation.Average), name: "Weight");
+        await using var host = await Seeded((walks, []), (weight, [Make.Entry(weight, Today.At(new LocalTime(7, 0)), 80)]));
         var app = host.Open("");
-        app.WaitForAssertion(() => app.Find(".page-title"));
-        File.WriteAllText("/tmp/dash.html", app.Markup);
+        app.WaitForAssertion(() => Assert.Equal(["Walks", "Weight"], app.FindAll(".category-card__name").Select(e => e.TextContent.Trim())));
+        Assert.Equal("Walks", app.Find(".due__name").TextContent.Trim());
+    }
+
+    [Fact]
+    public async Task Category_is_created_from_a_template()
+    {
+        await using var host = await Seeded();
+        var app = host.Open("category/new");
+        app.WaitForAssertion(() => app.FindAll("button.template")[0].Click());
+        app.Find("form").Submit();
+        var saved = Assert.Single(host.Store.Categories);
+        var template = CategoryTemplate.All[0];
+        Assert.Equal(template.Icon, saved.Icon);
+        Assert.Equal(template.Fields.Select(f => f.Type), saved.Fields.Select(f => f.Type));
+        Assert.Equal(template.GoalTarget, saved.Goal!.Target);
+        Assert.Equal(template.Reminder!.Frequency, saved.Reminder!.Frequency);
+        Assert.EndsWith($"category/{saved.Id}", Address(host));
+    }
+
+    [Fact]
+    public async Task Category_is_created_from_blank_and_refused_without_a_name()
+    {
+        await using var host = await Seeded();
+        var app = host.Open("category/new");
+        app.WaitForAssertion(() => app.Find("button.template--blank").Click());
+        app.Find("#field-name-0").Change("Minutes");
+        app.Find("form").Submit();
+        Assert.Equal("Validation_required", app.Find("#Name-error").TextContent);
+        Assert.Empty(host.Store.Categories);
+
+        app.Find("#category-name").Change("Reading");
+        app.Find("form").Submit();
+        var saved = Assert.Single(host.Store.Categories);
+        Assert.Equal("Reading", saved.Name);
+        Assert.Equal("Minutes", Assert.Single(saved.Fields).Name);
+        Assert.Equal(IconCatalog.Default, saved.Icon);
+    }
+
+    [Fact]
+    public async Task Entry_is_saved_and_earns_its_badge()
+    {
+        var category = Make.Category(name: "Walks");
+        await using var host = await Seeded((category, []));
+        var app = host.Open($"entry/new?category={category.Id}");
+        app.WaitForAssertion(() => app.Find(".value-input__field").Change("2,5"));
+        app.Find("form").Submit();
+        var entry = Assert.Single(host.Store.EntriesOf(category.Id));
+        Assert.Equal(2.5m, entry.ValueOf(category.Fields[0].Id));
+        app.WaitForAssertion(() => Assert.Contains("Badge_FirstEntry_Title", app.Find(".badge-dialog").TextContent));
+    }
+
+    [Fact]
+    public async Task Category_detail_switches_field_and_period_drills_down_archives_and_deletes()
+    {
+        var distance = Make.Field(name: "Distance");
+        var minutes = Make.Field(FieldType.Duration, name: "Minutes");
+        var category = Make.Category(distance, name: "Rowing", period: PeriodUnit.Month) with { Fields = [distance, minutes] };
+        var entries = Enumerable.Range(0, 40).Select(i => new EntryDto(Guid.NewGuid(), category.Id,
+            Today.PlusDays(-i).At(new LocalTime(18, 0)), "", [new(distance.Id, 5), new(minutes.Id, 30)], Make.Created)).ToList();
+        await using var host = await Seeded((category, entries));
+        var app = host.Open($"category/{category.Id}");
+
+        app.WaitForAssertion(() => Assert.NotEmpty(app.FindAll(".sf-chart__point")));
+        app.FindAll(".chart-card__fields input")[1].Change(true);
+        Assert.Contains("is-selected", app.FindAll(".chart-card__fields label")[1].ClassName);
+
+        var tabs = app.FindAll(".tabs .tab");
+        tabs[(int)PeriodUnit.Week].Click();
+        app.WaitForAssertion(() => Assert.Contains("active", app.FindAll(".tabs .tab")[(int)PeriodUnit.Week].ClassName));
+
+        // A week drills down to its days; a day filters the entries.
+        const string observed = "g.sf-chart__series:first-of-type .sf-chart__point";
+        app.FindAll(observed)[^1].Click();
+        app.WaitForAssertion(() => Assert.NotNull(app.Find(".breadcrumb")));
+        Assert.Equal(30, app.FindAll(".entry-row").Count);
+        app.FindAll(observed)[0].Click();
+        app.WaitForAssertion(() => Assert.Single(app.FindAll(".entry-row")));
+
+        app.FindAll("button").First(b => b.TextContent.Contains("Category_Archive")).Click();
+        Assert.True(host.Store.Category(category.Id)!.IsArchived);
+
+        app.FindAll("button").First(b => b.TextContent.Contains("Category_Delete")).Click();
+        app.WaitForAssertion(() => app.FindAll(".dialog button").First(b => b.TextContent.Contains("Category_Delete")).Click());
+        Assert.Null(host.Store.Category(category.Id));
+        Assert.EndsWith("categories", Address(host));
+    }
+
+    [Fact]
+    public async Task Achievements_page_shows_earned_badges()
+    {
+        var category = Make.Category(name: "Walks");
+        await using var host = await Seeded((category, Make.Daily(category, Today.PlusDays(-7), 7, 1, hour: 6)));
+        var app = host.Open("achievements");
+        app.WaitForAssertion(() => Assert.Contains("Badge_Streak7_Title", app.Markup));
     }
 }
