@@ -15,10 +15,14 @@ public static class AppConfig
     public const string FirebaseProjectId = "fentevex";
     public const string FirebaseApiKey = "REPLACE-WITH-FIREBASE-API-KEY";
 
-    public static readonly Uri ApiBaseUrl = new("https://fentevex.example/");
+    /// <summary>
+    /// The setting FENTEVEX_API_BASE_URL points the app at another server, such as one on this machine.
+    /// </summary>
+    public static readonly Uri ApiBaseUrl = new(Environment.GetEnvironmentVariable("FENTEVEX_API_BASE_URL") ?? "https://fentevex.example/");
 
     /// <summary>
-    /// When true, MauiProgram registers the cookie-based developer login instead of MSAL.
+    /// When true, MauiProgram registers the cookie-based developer login instead of MSAL; the setting
+    /// FENTEVEX_DEV_LOGIN=true switches it on.
     /// </summary>
-    public static readonly bool UseDevLogin = false;
+    public static readonly bool UseDevLogin = bool.TryParse(Environment.GetEnvironmentVariable("FENTEVEX_DEV_LOGIN"), out var on) && on;
 }

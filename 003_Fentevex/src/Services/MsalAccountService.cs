@@ -11,7 +11,7 @@ namespace Fentevex.Services;
 /// </summary>
 public sealed class MsalAccountService : IAccountService, IAccessTokenProvider
 {
-    private static readonly string[] Scopes = ["api://00000000-0000-0000-0000-000000000000/data.readwrite"];
+    private static readonly string[] Scopes = [AppConfig.ApiScope];
     /// <summary>
     /// Lazy so the client and its disk cache are built once, on first use, and every caller awaits
     /// the same task.
@@ -89,9 +89,9 @@ public sealed class MsalAccountService : IAccountService, IAccessTokenProvider
 
     private static async Task<IPublicClientApplication> CreateApplicationAsync()
     {
-        var app = PublicClientApplicationBuilder.Create("00000000-0000-0000-0000-000000000000")
-            .WithAuthority("https://login.example/", true)
-            .WithRedirectUri("http://localhost")
+        var app = PublicClientApplicationBuilder.Create(AppConfig.ClientId)
+            .WithAuthority(AppConfig.EntraInstance, true)
+            .WithRedirectUri($"{AppConfig.RedirectScheme}://auth")
             .Build();
 
         // Registers a shared on-disk token cache so sign-ins survive restarts.

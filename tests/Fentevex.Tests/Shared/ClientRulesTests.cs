@@ -129,6 +129,7 @@ public class DataStoreTests
     }
 }
 
+[Collection("Culture")]
 public class DisplayAndSummaryTests
 {
     private sealed class Keys : IStringLocalizer<AppStrings>
@@ -196,6 +197,7 @@ public class DisplayAndSummaryTests
     }
 }
 
+[Collection("Culture")]
 public class PreferencesAndUpdatesTests
 {
     [Fact]
