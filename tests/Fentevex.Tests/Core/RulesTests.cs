@@ -6,7 +6,6 @@ using Fentevex.Core.Export;
 using Fentevex.Core.Metering;
 using Fentevex.Core.Validation;
 using Fentevex.Core.Versioning;
-using DevicePlatform = Fentevex.Core.Contracts.DevicePlatform;
 using NodaTime;
 
 namespace Fentevex.Tests.Core;
