@@ -207,6 +207,7 @@ public partial class CategoryForm : ComponentBase
             Name = L[$"Template_{template.Key}_Name"].Value,
             Icon = template.Icon,
             Color = template.Color,
+            NoteOnly = template.Fields.Count == 0,
             Fields = template.Fields.Select(f => new FieldModel
             {
                 Name = L[$"Template_{template.Key}_{f.NameKey}"].Value,
@@ -227,6 +228,13 @@ public partial class CategoryForm : ComponentBase
             Chart = template.Chart,
             Period = template.Period,
         };
+
+        // A template without values (notes only) still gets one empty editor, as the edit path does.
+        if (model.Fields.Count == 0)
+        {
+            model.Fields.Add(new FieldModel());
+        }
+
         model.GoalFieldId = model.Fields[0].Id;
         choosingTemplate = false;
     }

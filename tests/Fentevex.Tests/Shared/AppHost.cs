@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Localization;
 using NodaTime;
 using NodaTime.Testing;
 
@@ -62,6 +63,9 @@ internal sealed class AppHost : BunitContext
     }
 
     public DataStore Store => Services.GetRequiredService<DataStore>();
+
+    /// <summary>A text as the app shows it in the current language.</summary>
+    public string Text(string key) => Services.GetRequiredService<IStringLocalizer<Fentevex.Shared.Localization.AppStrings>>()[key].Value;
 
     /// <summary>The app at an address, as the root component shows it once the data has loaded.</summary>
     public IRenderedComponent<Fentevex.Shared.Routes> Open(string address)

@@ -34,7 +34,7 @@ public class RoutesTests
     {
         await using var host = new AppHost();
         var app = host.Open("no/such/page");
-        app.WaitForAssertion(() => Assert.Contains("NotFound_Title", app.Find("h1").TextContent));
+        app.WaitForAssertion(() => Assert.Equal(host.Text("NotFound_Title"), app.Find("h1").TextContent));
         Assert.Equal("", app.Find(".empty-state a").GetAttribute("href"));
     }
 
@@ -74,6 +74,12 @@ public class RoutesTests
         Assert.Equal(template.GoalTarget, saved.Goal!.Target);
         Assert.Equal(template.Reminder!.Frequency, saved.Reminder!.Frequency);
         Assert.EndsWith($"category/{saved.Id}", Address(host));
+
+        // A template of notes only makes a category without values.
+        var diary = CategoryTemplate.All.Single(t => t.Fields.Count == 0);
+        app = host.Open($"category/new?template={diary.Key}");
+        app.WaitForAssertion(() => app.Find("form").Submit());
+        Assert.Contains(host.Store.Categories, c => c.Icon == diary.Icon && c.IsNoteOnly);
     }
 
     [Fact]
@@ -84,7 +90,7 @@ public class RoutesTests
         app.WaitForAssertion(() => app.Find("button.template--blank").Click());
         app.Find("#field-name-0").Change("Minutes");
         app.Find("form").Submit();
-        Assert.Equal("Validation_required", app.Find("#Name-error").TextContent);
+        Assert.Equal(host.Text("Validation_required"), app.Find("#Name-error").TextContent);
         Assert.Empty(host.Store.Categories);
 
         app.Find("#category-name").Change("Reading");
@@ -105,7 +111,7 @@ public class RoutesTests
         app.Find("form").Submit();
         var entry = Assert.Single(host.Store.EntriesOf(category.Id));
         Assert.Equal(2.5m, entry.ValueOf(category.Fields[0].Id));
-        app.WaitForAssertion(() => Assert.Contains("Badge_FirstEntry_Title", app.Find(".badge-dialog").TextContent));
+        app.WaitForAssertion(() => Assert.Contains(host.Text("Badge_FirstEntry_Title"), app.Find(".badge-dialog").TextContent));
     }
 
     [Fact]
@@ -135,11 +141,11 @@ public class RoutesTests
         app.FindAll(observed)[0].Click();
         app.WaitForAssertion(() => Assert.Single(app.FindAll(".entry-row")));
 
-        app.FindAll("button").First(b => b.TextContent.Contains("Category_Archive")).Click();
+        app.FindAll("button").First(b => b.TextContent.Contains(host.Text("Category_Archive"))).Click();
         Assert.True(host.Store.Category(category.Id)!.IsArchived);
 
-        app.FindAll("button").First(b => b.TextContent.Contains("Category_Delete")).Click();
-        app.WaitForAssertion(() => app.FindAll(".dialog button").First(b => b.TextContent.Contains("Category_Delete")).Click());
+        app.FindAll("button").First(b => b.TextContent.Contains(host.Text("Category_Delete"))).Click();
+        app.WaitForAssertion(() => app.FindAll(".dialog button").First(b => b.TextContent.Contains(host.Text("Category_Delete"))).Click());
         Assert.Null(host.Store.Category(category.Id));
         Assert.EndsWith("categories", Address(host));
     }
@@ -150,6 +156,6 @@ public class RoutesTests
         var category = Make.Category(name: "Walks");
         await using var host = await Seeded((category, Make.Daily(category, Today.PlusDays(-7), 7, 1, hour: 6)));
         var app = host.Open("achievements");
-        app.WaitForAssertion(() => Assert.Contains("Badge_Streak7_Title", app.Markup));
+        app.WaitForAssertion(() => Assert.Contains(host.Text("Badge_Streak7_Title"), app.Markup));
     }
 }
