@@ -105,10 +105,9 @@ public class MetricChart : ComponentBase, IDisposable
 				return 0;
 			}
 
-			// Summary points are left out, so a summary row never drags the lower bound. A
-			// non-summary point with a null Y throws here, so the goal rule expects every ordinary
-			// point to carry a value.
-			var values = Points.Where(static p => !p.IsSummary).Select(static p => p.Y!.Value).ToList();
+			// Summary points are left out, so a summary row never drags the lower bound; points
+			// without a value are gaps and do not count either.
+			var values = Points.Where(static p => !p.IsSummary && p.Y is not null).Select(static p => p.Y!.Value).ToList();
 			// Without a goal, with no values, or with a goal at or above the smallest value, the
 			// chart picks its own minimum.
 			if (Target is not { } t || values.Count == 0 || t >= values.Min())

@@ -65,15 +65,18 @@ public class RoutesTests
     {
         await using var host = await Seeded();
         var app = host.Open("category/new");
-        app.WaitForAssertion(() => app.FindAll("button.template")[0].Click());
+        var template = CategoryTemplate.All.Single(t => t.Key == "weight");
+        app.WaitForAssertion(() => app.FindAll("button.template")[CategoryTemplate.All.ToList().IndexOf(template)].Click());
         app.Find("form").Submit();
         var saved = Assert.Single(host.Store.Categories);
-        var template = CategoryTemplate.All[0];
         Assert.Equal(template.Icon, saved.Icon);
         Assert.Equal(template.Fields.Select(f => f.Type), saved.Fields.Select(f => f.Type));
         Assert.Equal(template.GoalTarget, saved.Goal!.Target);
         Assert.Equal(template.Reminder!.Frequency, saved.Reminder!.Frequency);
         Assert.EndsWith($"category/{saved.Id}", Address(host));
+        // Its page shows the goal over a chart that has no values yet.
+        app.WaitForAssertion(() => Assert.Equal(saved.Name, app.Find("h1").TextContent.Trim()));
+        Assert.NotNull(app.Find(".sf-chart__stripline"));
 
         // A template of notes only makes a category without values.
         var diary = CategoryTemplate.All.Single(t => t.Fields.Count == 0);
