@@ -136,7 +136,7 @@ public partial class EntryForm : ComponentBase
     }
 
     /// <summary>
-    /// A number field's placeholder: the most recent reading of that field among the category's other
+    /// A meter field's placeholder: the most recent reading of that field among the category's other
     /// entries. Null for every other field type and for a category with no readings of that field yet -
     /// there is nothing to suggest then.
     /// </summary>
@@ -145,7 +145,7 @@ public partial class EntryForm : ComponentBase
     /// </remarks>
     private string? Placeholder(FieldDto field)
     {
-        if (field.Type != FieldType.Number)
+        if (field.Type != FieldType.MeterReading)
         {
             return null;
         }

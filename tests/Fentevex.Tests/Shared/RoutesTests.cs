@@ -118,6 +118,19 @@ public class RoutesTests
     }
 
     [Fact]
+    public async Task Meter_entry_shows_the_previous_reading_and_the_rise()
+    {
+        var meter = Make.Category(Make.Field(FieldType.MeterReading) with { Unit = "kWh" }, name: "Electricity");
+        await using var host = await Seeded((meter, [Make.Entry(meter, Today.PlusDays(-10).At(new LocalTime(19, 0)), 1000)]));
+        var app = host.Open($"entry/new?category={meter.Id}");
+        app.WaitForAssertion(() => Assert.Equal(Display.ValueWithoutUnit(meter.Fields[0], 1000), app.Find(".value-input__field").GetAttribute("placeholder")));
+        app.Find(".value-input__field").Change("1120");
+        app.WaitForAssertion(() => Assert.Contains("+120", app.Find(".meter-hint").TextContent));
+        app.Find(".value-input__field").Change("900");
+        app.WaitForAssertion(() => Assert.NotNull(app.Find(".meter-hint__warning")));
+    }
+
+    [Fact]
     public async Task Category_detail_switches_field_and_period_drills_down_archives_and_deletes()
     {
         var distance = Make.Field(name: "Distance");
