@@ -175,7 +175,7 @@ app.UseStaticFiles(new StaticFileOptions
     ServeUnknownFileTypes = true,
 });
 
-app.MapPost("api/diagnostics/client-logs", async (HttpContext context, Accounts accounts) =>
+app.MapPost("api/diagnostics/client-logs", async (HttpContext context, Accounts accounts, ILogger<Accounts> log) =>
 {
     if (context.Request.ContentLength > ClientLogRules.MaxRequestBytes)
         return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
@@ -185,8 +185,11 @@ app.MapPost("api/diagnostics/client-logs", async (HttpContext context, Accounts 
         return Results.BadRequest();
 
     var client = ClientLogRules.Clean(request!.Client) with { Platform = ClientLogRules.Platform(request.Client.Platform) };
+    var entries = request.Entries.Select(ClientLogRules.Clean).ToList();
     lock (accounts.ClientLogs)
-        accounts.ClientLogs.AddRange(request.Entries.Select(e => (client, ClientLogRules.Clean(e))));
+        accounts.ClientLogs.AddRange(entries.Select(e => (client, e)));
+    foreach (var entry in entries)
+        log.LogInformation("Client log from {Platform} {Version}: {Level} {Category}: {Message}", client.Platform, client.AppVersion, entry.Level, entry.Category, entry.Message);
     return Results.Accepted();
 });
 
