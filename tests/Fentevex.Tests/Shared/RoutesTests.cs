@@ -1,5 +1,6 @@
 using Bunit;
 using Fentevex.Core.Metering;
+using Fentevex.Shared.Components;
 using Fentevex.Shared.Services;
 using Fentevex.Tests.Core;
 using Microsoft.AspNetCore.Components;
@@ -164,6 +165,21 @@ public class RoutesTests
         app.WaitForAssertion(() => app.FindAll(".dialog button").First(b => b.TextContent.Contains(host.Text("Category_Delete"))).Click());
         Assert.Null(host.Store.Category(category.Id));
         Assert.EndsWith("categories", Address(host));
+    }
+
+    [Fact]
+    public async Task Every_chart_kind_draws_as_its_own_series()
+    {
+        await using var host = new AppHost();
+        ChartPoint[] points = [new("W1", 2, "2", "2"), new("W2", null, "", ""), new("W3", 5, "5", "5")];
+        foreach (var kind in Enum.GetValues<ChartKind>())
+        {
+            var chart = host.Render<MetricChart>(p => p.Add(c => c.Points, points).Add(c => c.Kind, kind).Add(c => c.Color, "green"));
+            var drawn = kind is ChartKind.Pie or ChartKind.Doughnut
+                ? chart.Find("svg.sf-chart--pie").ClassName
+                : chart.Find("g.sf-chart__series").ClassName;
+            Assert.EndsWith(kind is ChartKind.Pie or ChartKind.Doughnut ? "pie" : kind.ToString().ToLowerInvariant(), drawn);
+        }
     }
 
     [Fact]
