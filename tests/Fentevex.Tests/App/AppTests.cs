@@ -38,7 +38,6 @@ internal sealed class Answering(HttpStatusCode status = HttpStatusCode.OK, byte[
     }
 }
 
-[Collection("Culture")]
 public class StartTests
 {
     [Fact]

@@ -129,7 +129,6 @@ public class DataStoreTests
     }
 }
 
-[Collection("Culture")]
 public class DisplayAndSummaryTests
 {
     private sealed class Keys : IStringLocalizer<AppStrings>
@@ -197,7 +196,6 @@ public class DisplayAndSummaryTests
     }
 }
 
-[Collection("Culture")]
 public class PreferencesAndUpdatesTests
 {
     [Fact]
