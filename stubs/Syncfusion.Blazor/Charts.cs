@@ -123,7 +123,7 @@ namespace Syncfusion.Blazor.Charts
 
             for (var s = 0; s < series.Count; s++)
             {
-                DrawSeries(builder, series[s], Series.IndexOf(series[s]), labels, At, zero, across / n);
+                DrawSeries(builder, series[s], Series.IndexOf(series[s]), labels, At, zero, across / n, horizontal);
             }
 
             foreach (var line in Striplines)
@@ -154,7 +154,7 @@ namespace Syncfusion.Blazor.Charts
         }
 
         private void DrawSeries(RenderTreeBuilder builder, ChartSeries series, int seriesIndex, List<string> labels,
-            Func<int, double, (double X, double Y)> at, double zero, double slot)
+            Func<int, double, (double X, double Y)> at, double zero, double slot, bool horizontal)
         {
             var points = series.DataSource!.Select((item, index) => (item, index,
                 slot: series.DataSource!.Count() == labels.Count ? index : labels.IndexOf(Read(item, series.XName)?.ToString() ?? ""),
@@ -199,7 +199,6 @@ namespace Syncfusion.Blazor.Charts
                 if (isBar)
                 {
                     var half = slot * series.ColumnWidth / 2;
-                    var horizontal = x != x0;
                     builder.AddAttribute(43, "x", F(horizontal ? Math.Min(x, x0) : x - half));
                     builder.AddAttribute(44, "y", F(horizontal ? py - half : Math.Min(py, y0)));
                     builder.AddAttribute(45, "width", F(horizontal ? Math.Abs(x - x0) : half * 2));
