@@ -166,11 +166,11 @@ public static class Achievements
                 if (streak == goal)
                 {
                     var end = period.Period.End;
-                    if (achieved is not null && end >= achieved.Value)
+                    if (achieved is not null && end.PlusDays(-1) >= achieved.Value)
                         continue;
 
-                    // Period end is stored minus one day; comparing the raw end with the stored
-                    // value keeps the earliest achievement when ends differ.
+                    // Period end is stored minus one day; comparing it the same way keeps the
+                    // earliest achievement when ends differ.
                     achieved = end.PlusDays(-1);
                 }
             }

@@ -141,7 +141,7 @@ public static class GoalEvaluator
         // Without a current rate the blend falls back to the history alone; without either it
         // stays null.
         var rate = Blend(current, daily, elapsedDays / periodDays);
-        var projucted = actual + (rate ?? actual) * (decimal)(periodDays - elapsedDays);
+        var projucted = rate is { } r ? actual + r * (decimal)(periodDays - elapsedDays) : actual;
 
         return new GoalStatus(goal, field, start, end, actual, projucted, elapsedDays / periodDays, SumState(goal, actual, projucted));
     }

@@ -56,14 +56,14 @@ public static class Records
         // The day records and the all-time total sum entries, so they only
         // read well on fields with an additive value.
         if (field is not null && field.EffectiveAggregation == Aggregation.Sum
-            && field.Type != FieldType.MeterReading && unit != PeriodUnit.Day)
+            && field.Type != FieldType.MeterReading)
         {
             // Best day.
             List<PeriodValue> days = Series.Build(field, visible, PeriodUnit.Day, from, now.Date.PlusDays(1), now)
                 .Where(p => p.Value > 0)
                 .ToList();
 
-            if (days.Count >= 2)
+            if (days.Count >= 2 && unit != PeriodUnit.Day)
             {
                 // Under an "at most" goal there is no best day, since a high day runs against the
                 // goal.

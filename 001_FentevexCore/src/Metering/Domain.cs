@@ -25,7 +25,7 @@ public sealed record FieldDto(
     public int EffectiveDecimals => Type switch
     {
         FieldType.Money => 2,
-        FieldType.YesNo or FieldType.MeterReading => 0,
+        FieldType.YesNo => 0,
         _ => Math.Clamp(Decimals, 0, 4),
     };
 }

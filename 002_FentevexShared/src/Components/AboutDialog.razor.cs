@@ -83,9 +83,13 @@ namespace Fentevex.Shared.Components
 
         /// <summary>
         /// Without unsubscribing, the monitor would keep this closed dialog alive and call it on
-        /// every change.
+        /// every change; a dialog removed while open lets the prompt show again.
         /// </summary>
-        public void Dispose() => Updates.Changed -= OnChanged;
+        public void Dispose()
+        {
+            Updates.Changed -= OnChanged;
+            if (wasOpen) Updates.SuppressPrompt(false);
+        }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {

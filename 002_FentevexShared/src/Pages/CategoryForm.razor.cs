@@ -122,6 +122,11 @@ public partial class CategoryForm : ComponentBase
 
     protected override void OnParametersSet()
     {
+        // The same instance can move between the edit and new addresses, so nothing of the last
+        // address carries over.
+        existing = null;
+        choosingTemplate = notFound = false;
+        errors = new Dictionary<string, string[]>();
         if (IsNew)
         {
             // A template given by key is applied right away; otherwise the user picks one first.

@@ -79,7 +79,7 @@ public class Dashboard : ComponentBase, IDisposable
         // title falls back to the plain heading. Only the first space-separated word is kept, e.g.
         // "Ana Maria Lopez" greets as "Ana". A null or empty name also leaves firstName null.
         firstName = name is { Length: > 0 } && !name.Contains('@')
-            ? name.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]
+            ? name.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()
             : null;
     }
 

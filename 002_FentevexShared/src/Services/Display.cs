@@ -79,7 +79,7 @@ public static class Display
   /// reminder-driven events often happen in the past.
   /// </summary>
   public static string Moment(IStringLocalizer<AppStrings> l, LocalDateTime at, LocalDate today) =>
-    (today - at.Date).Days switch
+    Period.Between(at.Date, today, PeriodUnits.Days).Days switch
     {
       0 => l["Relative_TodayAt", Time(at.TimeOfDay)].Value,
       1 => l["Relative_YesterdayAt", Time(at.TimeOfDay)].Value,

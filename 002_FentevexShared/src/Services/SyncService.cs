@@ -51,6 +51,8 @@ public sealed class SyncService : IAsyncDisposable
     /// </summary>
     private readonly CancellationTokenSource stopping = new();
     private CancellationTokenSource? debounce;
+    /// <summary>The running loop's timer; Stop disposes it, which ends that loop's wait.</summary>
+    private PeriodicTimer? timer;
     /// <summary>
     /// Guards Start and Stop so the event handler is attached at most once and the periodic loop is
     /// started once.
@@ -102,9 +104,10 @@ public sealed class SyncService : IAsyncDisposable
         if (!started) return;
         started = false;
         store.LocalChange -= this.OnLocalChange;
-        // Cancels only the delay of a pending debounced push; a cycle already in flight runs to
-        // completion.
+        // Cancels only the delay of a pending debounced push and the loop's wait; a cycle already
+        // in flight runs to completion.
         this.debounce?.Cancel();
+        this.timer?.Dispose();
     }
 
     /// <summary>
@@ -233,7 +236,7 @@ public sealed class SyncService : IAsyncDisposable
 
     private async Task RunPeriodicallyAsync()
     {
-        using var timer = new PeriodicTimer(Interval);
+        using var timer = this.timer = new PeriodicTimer(Interval);
         try
         {
             // The first sync runs immediately; later ones follow the timer.
@@ -241,8 +244,7 @@ public sealed class SyncService : IAsyncDisposable
             {
                 await this.SyncNowAsync(this.stopping.Token);
             }
-            // The started check ends the loop after Stop, though it is only checked after a sync
-            // completes.
+            // Stop ends the loop: the started check after a sync, the disposed timer during a wait.
             while (this.started
                 && await timer.WaitForNextTickAsync(this.stopping.Token));
         }

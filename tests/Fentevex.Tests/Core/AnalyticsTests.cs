@@ -37,6 +37,12 @@ public class GoalEvaluatorTests
 
         // No value at all.
         Assert.Equal(GoalState.NoData, GoalEvaluator.Evaluate(atLeast, [], now)!.State);
+
+        // In the first hours of a first week the total so far is not taken for a daily rate.
+        var early = Monday.At(new LocalTime(2, 0));
+        var first = GoalEvaluator.Evaluate(atMost, [Make.Entry(atMost, early.PlusHours(-1), 30)], early)!;
+        Assert.Equal(30m, first.Projected);
+        Assert.Equal(GoalState.OnTrack, first.State);
     }
 
     [Fact]

@@ -168,6 +168,8 @@ public class DisplayAndSummaryTests
         Assert.Equal("Relative_Today", Display.Ago(l, today.PlusDays(2), today));
         Assert.Equal("Relative_Yesterday", Display.Ago(l, today.PlusDays(-1), today));
         Assert.StartsWith("Relative_DaysAgo:", Display.Ago(l, today.PlusDays(-3), today));
+        Assert.StartsWith("Relative_YesterdayAt:", Display.Moment(l, today.PlusDays(-1).At(new LocalTime(9, 0)), today));
+        Assert.DoesNotContain("Relative_", Display.Moment(l, today.PlusMonths(-1).At(new LocalTime(9, 0)), today));
         Assert.Equal("Aggregation_Count", Display.AggregationLabel(l, null));
         Assert.Equal("Aggregation_YesCount", Display.AggregationLabel(l, Make.Field(FieldType.YesNo)));
         Assert.Equal("Aggregation_Consumption", Display.AggregationLabel(l, Make.Field(FieldType.MeterReading)));

@@ -79,11 +79,15 @@ public class RoutesTests
         app.WaitForAssertion(() => Assert.Equal(saved.Name, app.Find("h1").TextContent.Trim()));
         Assert.NotNull(app.Find(".sf-chart__stripline"));
 
-        // A template of notes only makes a category without values.
+        // A template of notes only makes a category without values; reached from the edit page, the
+        // form makes a new category and leaves the edited one as it was.
         var diary = CategoryTemplate.All.Single(t => t.Fields.Count == 0);
-        app = host.Open($"category/new?template={diary.Key}");
+        host.Services.GetRequiredService<NavigationManager>().NavigateTo($"category/{saved.Id}/edit");
+        app.WaitForAssertion(() => Assert.Equal(saved.Name, app.Find("#category-name").GetAttribute("value")));
+        host.Services.GetRequiredService<NavigationManager>().NavigateTo($"category/new?template={diary.Key}");
         app.WaitForAssertion(() => app.Find("form").Submit());
         Assert.Contains(host.Store.Categories, c => c.Icon == diary.Icon && c.IsNoteOnly);
+        Assert.Equal(saved, host.Store.Category(saved.Id));
     }
 
     [Fact]
@@ -121,11 +125,12 @@ public class RoutesTests
     [Fact]
     public async Task Meter_entry_shows_the_previous_reading_and_the_rise()
     {
-        var meter = Make.Category(Make.Field(FieldType.MeterReading) with { Unit = "kWh" }, name: "Electricity");
-        await using var host = await Seeded((meter, [Make.Entry(meter, Today.PlusDays(-10).At(new LocalTime(19, 0)), 1000)]));
+        var meter = Make.Category(Make.Field(FieldType.MeterReading) with { Unit = "m³", Decimals = 3 }, name: "Gas");
+        await using var host = await Seeded((meter, [Make.Entry(meter, Today.PlusDays(-10).At(new LocalTime(19, 0)), 1000.125m)]));
         var app = host.Open($"entry/new?category={meter.Id}");
-        app.WaitForAssertion(() => Assert.Equal(Display.ValueWithoutUnit(meter.Fields[0], 1000), app.Find(".value-input__field").GetAttribute("placeholder")));
-        app.Find(".value-input__field").Change("1120");
+        // The reading keeps the field's three decimals.
+        app.WaitForAssertion(() => Assert.EndsWith("125", app.Find(".value-input__field").GetAttribute("placeholder")));
+        app.Find(".value-input__field").Change("1120.125");
         app.WaitForAssertion(() => Assert.Contains("+120", app.Find(".meter-hint").TextContent));
         app.Find(".value-input__field").Change("900");
         app.WaitForAssertion(() => Assert.NotNull(app.Find(".meter-hint__warning")));
