@@ -58,12 +58,12 @@ public static class Records
         if (field is not null && field.EffectiveAggregation == Aggregation.Sum
             && field.Type != FieldType.MeterReading)
         {
-            // Best day.
-            List<PeriodValue> days = Series.Build(field, visible, PeriodUnit.Day, from, now.Date.PlusDays(1), now)
+            // Best day; with daily periods the highest period already is that day.
+            List<PeriodValue> days = unit == PeriodUnit.Day ? [] : Series.Build(field, visible, PeriodUnit.Day, from, now.Date.PlusDays(1), now)
                 .Where(p => p.Value > 0)
                 .ToList();
 
-            if (days.Count >= 2 && unit != PeriodUnit.Day)
+            if (days.Count >= 2)
             {
                 // Under an "at most" goal there is no best day, since a high day runs against the
                 // goal.
