@@ -157,7 +157,7 @@ public static class Achievements
             var streak = 0;
             // History is reversed to walk periods oldest first, so a streak counts consecutive met
             // periods forward in time.
-            foreach (var period in Enumerable.Reverse(GoalEvaluator.History(category, categoryEntries, now, 36)).ToList())
+            foreach (var period in Enumerable.Reverse(GoalEvaluator.History(category, categoryEntries, now, 36)))
             {
                 // Any period not met, including an undetermined one, resets the streak.
                 streak = period.Met is true ? streak + 1 : 0;

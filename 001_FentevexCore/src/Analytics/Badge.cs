@@ -21,5 +21,5 @@ public sealed record Badge(
 )
 {
     /// <summary>Gets whether the owner has earned this badge.</summary>
-    public bool IsEarned => this.EarnedOn.HasValue;
+    public bool IsEarned => EarnedOn.HasValue;
 }

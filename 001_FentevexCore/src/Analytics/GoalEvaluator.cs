@@ -129,7 +129,7 @@ public static class GoalEvaluator
         // the baseline comes from before the period only, so the current period does not project itself forward
         var earliest = series.Min(v => v.at.Date);
         // The baseline reaches back at most ninety days and never before the first entry.
-        var historyStart = LocalDate.Max(earliest, start.PlusDays(-90));
+        var historyStart = LocalDate.Max(earliest, start.PlusDays(-HistoryDays));
         var historyDays = Period.Between(historyStart, start, PeriodUnits.Days).Days;
         // Under seven days of history is too short for a daily average, so no baseline is used.
         var daily = historyDays < 7
@@ -141,9 +141,9 @@ public static class GoalEvaluator
         // Without a current rate the blend falls back to the history alone; without either it
         // stays null.
         var rate = Blend(current, daily, elapsedDays / periodDays);
-        var projucted = rate is { } r ? actual + r * (decimal)(periodDays - elapsedDays) : actual;
+        var projected = rate is { } r ? actual + r * (decimal)(periodDays - elapsedDays) : actual;
 
-        return new GoalStatus(goal, field, start, end, actual, projucted, elapsedDays / periodDays, SumState(goal, actual, projucted));
+        return new GoalStatus(goal, field, start, end, actual, projected, elapsedDays / periodDays, SumState(goal, actual, projected));
     }
 
     private static GoalStatus EvaluateLevel(GoalDto goal, FieldDto field, IReadOnlyCollection<EntryDto> entries, LocalDate start, LocalDate end, double elapsed, LocalDateTime now)
@@ -153,7 +153,7 @@ public static class GoalEvaluator
         var actual = inPeriod.Count == 0 ? (decimal?)null : Series.Aggregate(field.EffectiveAggregation, inPeriod);
 
         // a line through essentially one day answers nothing; reaching past the clock would let a tomorrow entry drag the verdict
-        var recent = series.Where(v => v.at >= now.PlusDays(-30)).ToList();
+        var recent = series.Where(v => v.at >= now.PlusDays(-TrendDays)).ToList();
         // At least three points spanning two days are needed before a line is fitted.
         LinearTrend? trend = recent.Count < 3 || PeriodMath.DaysBetween(recent.Min(v => v.at), recent.Max(v => v.at)) < 2
             ? null
@@ -168,8 +168,8 @@ public static class GoalEvaluator
             if (field.EffectiveAggregation == Aggregation.Average)
             {
                 // an average blends the level so far with the line's value midway through the rest of the period
-                var tomorrow = (decimal)trend.At((Trend.X(now) + horizon) / 2);
-                projected = actual is { } a ? a * (decimal)elapsed + tomorrow * (decimal)(1 - elapsed) : tomorrow;
+                var midway = (decimal)trend.At((Trend.X(now) + horizon) / 2);
+                projected = actual is { } a ? a * (decimal)elapsed + midway * (decimal)(1 - elapsed) : midway;
             }
             else
             {

@@ -6,7 +6,9 @@ namespace Fentevex.Core.Analytics;
 /// <summary>
 /// A goal's outcome for one period, with its measured and projected values.
 /// </summary>
-public sealed record GoalStatus(GoalDto Goal,FieldDto Field,
+public sealed record GoalStatus(
+    GoalDto Goal,
+    FieldDto Field,
     LocalDate PeriodStart,
     LocalDate PeriodEnd,
     decimal? Actual,

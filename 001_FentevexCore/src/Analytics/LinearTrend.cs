@@ -14,19 +14,18 @@ public sealed record LinearTrend(double Slope, double Intercept, double RSquared
             return null;
         }
 
-        // n is the mean of x and y is the mean of y; the sums below are deviations from those
-        // means.
-        var n = points.Average(p => p.X);
-        var y = points.Average(p => p.Y);
+        // The sums below are deviations from the means of x and y.
+        var meanX = points.Average(p => p.X);
+        var meanY = points.Average(p => p.Y);
         var sxx = 0d;
         var sxy = 0d;
         var syy = 0d;
 
         foreach (var (x, v) in points)
         {
-            sxx += (x - n) * (x - n);
-            sxy += (x - n) * (v - y);
-            syy += (v - y) * (v - y);
+            sxx += (x - meanX) * (x - meanX);
+            sxy += (x - meanX) * (v - meanY);
+            syy += (v - meanY) * (v - meanY);
         }
 
         // When every x is the same, sxx is zero and no slope exists.
@@ -40,6 +39,6 @@ public sealed record LinearTrend(double Slope, double Intercept, double RSquared
         var rSquared = syy <= double.Epsilon ? 1 : (sxy * sxy) / (sxx * syy);
 
         // The line passes through the mean point, which fixes the intercept.
-        return new LinearTrend(slope, y - (slope * n), rSquared, points.Count);
+        return new LinearTrend(slope, meanY - (slope * meanX), rSquared, points.Count);
     }
 }

@@ -10,8 +10,8 @@ public sealed record PeriodValue(LocalDate Start, LocalDate End, decimal? Value,
     /// A period short of full coverage still counts as complete from 97 percent on when it holds at least one
     /// <see cref="Count"/>.
     /// </remarks>
+    public bool IsComplete => Coverage >= 0.97 && (Coverage >= 0.999 || Count > 0);
+
     /// <summary>Whether the period holds entries and a value.</summary>
     public bool IsActive => Count > 0 && Value is not null;
-
-    public bool IsComplete => Coverage >= 0.97 && (Coverage >= 0.999 || Count > 0);
 }

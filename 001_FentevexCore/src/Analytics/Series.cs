@@ -94,7 +94,7 @@ public static class Series
             {
                 // An empty period of a summed field is zero once tracking has begun and the period has started;
                 // before that, or for any other aggregation, it is unknown.
-                decimal? value = aggregation == Aggregation.Sum && coverage > 0 && tracking is { } t && start >= t ? decimal.Zero : (decimal?)null;
+                decimal? value = aggregation == Aggregation.Sum && coverage > 0 && tracking is { } t && start >= t ? decimal.Zero : null;
                 return new PeriodValue(start, end, value, 0, coverage);
             }
 

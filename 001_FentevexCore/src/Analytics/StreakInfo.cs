@@ -11,4 +11,4 @@ public sealed record StreakInfo(PeriodUnit Unit, int Current, int Longest, Local
 
 /// <summary>A record entry of a given <see cref="Kind"/> with its value, the day it started, an optional
 /// period unit and an optional tracked field id.</summary>
-public sealed record RecordItem(string Kind, decimal Value, LocalDate Start, PeriodUnit? Unit, System.Guid? FieldId);
+public sealed record RecordItem(string Kind, decimal Value, LocalDate Start, PeriodUnit? Unit, Guid? FieldId);

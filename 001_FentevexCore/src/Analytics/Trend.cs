@@ -2,7 +2,7 @@ using NodaTime;
 
 namespace Fentevex.Core.Analytics;
 
-public static partial class Trend
+public static class Trend
 {
     public static readonly LocalDate Epoch = new(2000, 1, 1);
 
