@@ -7,7 +7,7 @@ using System.Linq;
 namespace Fentevex.Core.Validation;
 
 /// <summary>
-/// Vertrag der Messwert-Bereiche. Die harten Obergrenzen stehen hier.
+/// The contract of the metering fields. The hard upper limits stand here.
 /// </summary>
 public static class MeteringRules
 {
@@ -53,9 +53,8 @@ public static class CategoryValidator
         if (!Enum.IsDefined(category.Period))
             errors.Add(new(nameof(CategoryDto.Period), "invalid"));
 
-        var sortOrder = category.SortOrder;
         // Both bounds are inclusive: 0 and 100000 pass, while -1 and 100001 fail.
-        if (sortOrder is < 0 or > 100_000)
+        if (category.SortOrder is < 0 or > 100_000)
             errors.Add(new(nameof(CategoryDto.SortOrder), "out_of_range"));
 
         // Each check appends on its own, so one response lists every error at once.
@@ -80,12 +79,12 @@ public static class CategoryValidator
         if (fields.Count > MeteringRules.MaxFields)
             errors.Add(new(nameof(CategoryDto.Fields), "too_many"));
 
-        // Stabile IDs müssen über die gesamte Liste eindeutig und gesetzt sein.
+        // Stable ids must be set and unique across the whole list.
         if (fields.Select(f => f.Id).Distinct().Count() != fields.Count || fields.Any(f => f.Id == Guid.Empty))
             errors.Add(new(nameof(CategoryDto.Fields), "invalid"));
 
-        // Ein Feldname muss innerhalb der Kategorie eindeutig sein, unabhängig von
-        // Groß-/Kleinschreibung und umgebendem Leerraum.
+        // A field name must be unique within the category, regardless of case and surrounding
+        // whitespace.
         if (fields.Select(f => f.Name?.Trim().ToUpperInvariant()).Distinct().Count() != fields.Count)
             errors.Add(new(nameof(CategoryDto.Fields), "duplicate"));
 
@@ -101,9 +100,8 @@ public static class CategoryValidator
                 errors.Add(new($"{path}.{nameof(FieldDto.Type)}", "invalid"));
             if (!Enum.IsDefined(field.Aggregation))
                 errors.Add(new($"{path}.{nameof(FieldDto.Aggregation)}", "invalid"));
-            var decimals = field.Decimals;
             // The allowed range is 0 to 4 decimals, inclusive.
-            if (decimals is < 0 or > MeteringRules.MaxDecimals)
+            if (field.Decimals is < 0 or > MeteringRules.MaxDecimals)
                 errors.Add(new($"{path}.{nameof(FieldDto.Decimals)}", "out_of_range"));
         }
     }
@@ -114,8 +112,8 @@ public static class CategoryValidator
         if (goal is null)
             return;
 
-        // Ein Ziel referenziert einen Bereich derselben Kategorie — ein fremder oder
-        // unbekannter FieldId wäre ein toter Zeiger, den niemand auflöst.
+        // A goal refers to a field of the same category — a foreign or unknown FieldId would be a
+        // dead pointer that nothing resolves.
         if (category.Fields?.FirstOrDefault(f => f.Id == goal.FieldId) is null)
             errors.Add(new($"{nameof(CategoryDto.Goal)}.{nameof(GoalDto.FieldId)}", "unknown_field"));
 
@@ -148,8 +146,8 @@ public static class CategoryValidator
                 break;
             case ReminderFrequency.Monthly:
                 // The day is capped at 28 so that it exists in every month, February included.
-                if (reminder.DayOfMonth is not int month ||
-                    month is < 1 or > 28)
+                if (reminder.DayOfMonth is not int dayOfMonth ||
+                    dayOfMonth is < 1 or > 28)
                     errors.Add(new($"{path}.{nameof(ReminderDto.DayOfMonth)}", "out_of_range"));
                 break;
             // Undefined frequency values land here.

@@ -14,10 +14,10 @@ public static class EntryValidator
         if (entry.Id == Guid.Empty)
             errors.Add(new ValidationError("Id", "required"));
         var year = entry.Timestamp.Year;
-        if (year is < 1900 or > 2200)
+        if (year is < MeteringRules.MinYear or > MeteringRules.MaxYear)
             errors.Add(new ValidationError("Timestamp", "out_of_range"));
 
-        CategoryValidator.Text(errors, "Comment", entry.Comment, 1000, required: false);
+        CategoryValidator.Text(errors, "Comment", entry.Comment, MeteringRules.CommentMaxLength, required: false);
 
         // A null Values list is treated as empty, so the duplicate check and the loop still run
         // and only the "required" rule can report it.
@@ -46,7 +46,7 @@ public static class EntryValidator
             {
                 FieldType.YesNo => value.Value is 0m or 1m,
                 FieldType.Duration => value.Value is >= 0m and <= 100_000_000m,
-                _ => Math.Abs(value.Value) <= 99_999_999_999_999m,
+                _ => Math.Abs(value.Value) <= MeteringRules.MaxAbsValue,
             };
             if (!ok)
                 errors.Add(new ValidationError(path, "out_of_range"));
