@@ -4,7 +4,7 @@ using NodaTime;
 namespace Fentevex.Core.Contracts;
 
 /// <summary>
-/// Выгрузка данных аккаунта — доменные DTO, не внутренние модели.
+/// The account's data export — domain DTOs, not internal models.
 /// </summary>
 public sealed record AccountExport(
     ProfileResponse Profile,

@@ -3,7 +3,7 @@ using Fentevex.Core.Metering;
 namespace Fentevex.Core.Contracts;
 
 /// <summary>
-/// Обратная связь.
+/// Feedback.
 /// </summary>
 public sealed record FeedbackRequest(
     FeedbackKind Kind,
@@ -13,7 +13,7 @@ public sealed record FeedbackRequest(
     bool MayContact);
 
 /// <summary>
-/// Актуальный релиз по платформам; все поля необязательны.
+/// The current release per platform; every field is optional.
 /// </summary>
 public sealed record VersionResponse(
     AppRelease? Web,

@@ -3,7 +3,7 @@ using Fentevex.Core.Contracts;
 namespace Fentevex.Core.Diagnostics;
 
 /// <summary>
-/// The client-reported log codec (types-and-storage.md §6.1): every field opt-in with a limit, the batch of at most 20 entries. The server truncates instead of rejecting (errors.md §8.2) — a log line must never fail on its size.
+/// The client-reported log codec: every field opt-in with a limit, the batch of at most 20 entries. The server truncates instead of rejecting — a log line must never fail on its size.
 /// </summary>
 public static class ClientLogRules
 {
@@ -42,11 +42,11 @@ public static class ClientLogRules
 
     private const string Ellipsis = "…";
 
-    /// <summary>Anything outside the vocabulary becomes Other: the platform is free text on the wire and must not decide anything (§6.1).</summary>
+    /// <summary>Anything outside the vocabulary becomes Other: the platform is free text on the wire and must not decide anything.</summary>
     public static string Platform(string? value)
         => Platforms.FirstOrDefault(p => string.Equals(p, value?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "Other";
 
-    /// <summary>The opt-in client fields, each limited (§6.1); the identity is mandatory.</summary>
+    /// <summary>The opt-in client fields, each limited; the identity is mandatory.</summary>
     public static ClientInfo Clean(ClientInfo client) => new(
         Line(client.Platform, MaxShortText) ?? "unknown",
         Line(client.AppVersion, MaxShortText) ?? "unknown",
@@ -69,7 +69,7 @@ public static class ClientLogRules
     };
 
     /// <summary>
-    /// The grouping signature (§6.1 / Decision 2): level, category, exception type, first line of the message, first stack frame — never the raw message, which carries timestamps and names.
+    /// The grouping signature: level, category, exception type, first line of the message, first stack frame — never the raw message, which carries timestamps and names.
     /// </summary>
     public static string Signature(ClientLogEntry entry)
         => string.Join('|',
