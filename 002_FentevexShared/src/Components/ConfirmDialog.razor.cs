@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace Fentevex.Shared.Components;
 
 /// <summary>
-/// A modal confirmation dialog used before destructive actions (M04/M05). 4.4.2, 5.5.3, 5.5.4.
+/// A modal confirmation dialog used before destructive actions.
 /// </summary>
 public class ConfirmDialog : ComponentBase
 {
@@ -26,7 +26,7 @@ public class ConfirmDialog : ComponentBase
     [Parameter] public EventCallback OnConfirm { get; set; }
     [Parameter] public EventCallback OnCancel { get; set; }
 
-    /// <summary>Extra detail between the text and the actions (e.g. the M05 impact values).</summary>
+    /// <summary>Extra detail between the text and the actions (e.g. the impact values of a deletion).</summary>
     [Parameter] public RenderFragment? ChildContent { get; set; }
 
     /// <inheritdoc />

@@ -6,7 +6,7 @@ using Fentevex.Shared.Localization;
 namespace Fentevex.Shared.Components;
 
 /// <summary>
-/// The inline error under one field (M02 tech spec 4.4 "Field error"; features.md 5.1.3).
+/// The inline error under one field.
 /// Clearing the bag when the value becomes valid is what removes the message.
 /// </summary>
 public class FieldError : ComponentBase

@@ -8,7 +8,7 @@ using Fentevex.Shared.Services;
 namespace Fentevex.Shared.Components;
 
 /// <summary>
-/// The three-part goal bar (M02 tech spec 5.9): actual / projected / target.
+/// The three-part goal bar: actual / projected / target.
 ///
 /// The scale spans 110% of the target or of the largest of the three values, so
 /// the target tick always sits short of the right edge.

@@ -43,12 +43,12 @@ public class IconPicker : ComponentBase
 		=> ValueChanged.InvokeAsync(key);
 
 
-	protected override void BuildRenderTree(RenderTreeBuilder __builder)
+	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
-		__builder.OpenElement(0, "div");
-		__builder.AddAttribute(1, "class", "icon-picker");
-		__builder.AddAttribute(2, "role", "radiogroup");
-		__builder.AddAttribute(3, "aria-labelledby", LabelId);
+		builder.OpenElement(0, "div");
+		builder.AddAttribute(1, "class", "icon-picker");
+		builder.AddAttribute(2, "role", "radiogroup");
+		builder.AddAttribute(3, "aria-labelledby", LabelId);
 		{
 			// Sequence numbers stay fixed inside the loop, so options are diffed by position;
 			// reordering IconCatalog.Keys reuses the existing buttons.
@@ -56,23 +56,23 @@ public class IconPicker : ComponentBase
 			{
 				var selected = key == Value;
 				string title = L["Icon_" + key];
-				__builder.OpenElement(4, "button");
-				__builder.AddAttribute(5, "type", "button");
-				__builder.AddAttribute(6, "role", "radio");
-				__builder.AddAttribute(7, "aria-checked", selected ? "true" : "false");
-				__builder.AddAttribute(8, "aria-label", title);
-				__builder.AddAttribute(9, "title", title);
+				builder.OpenElement(4, "button");
+				builder.AddAttribute(5, "type", "button");
+				builder.AddAttribute(6, "role", "radio");
+				builder.AddAttribute(7, "aria-checked", selected ? "true" : "false");
+				builder.AddAttribute(8, "aria-label", title);
+				builder.AddAttribute(9, "title", title);
 				// When not selected the interpolation yields a trailing space, which browsers
 				// ignore in class lists.
-				__builder.AddAttribute(10, "class", $"icon-picker__option {(selected ? "is-selected" : null)}");
-				__builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Select(key)));
-				__builder.OpenComponent<Icon>(12);
-				__builder.AddComponentParameter(13, "Name", key);
-				__builder.AddComponentParameter(14, "Size", 22);
-				__builder.CloseComponent();
-				__builder.CloseElement();
+				builder.AddAttribute(10, "class", $"icon-picker__option {(selected ? "is-selected" : null)}");
+				builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Select(key)));
+				builder.OpenComponent<Icon>(12);
+				builder.AddComponentParameter(13, "Name", key);
+				builder.AddComponentParameter(14, "Size", 22);
+				builder.CloseComponent();
+				builder.CloseElement();
 			}
 		}
-		__builder.CloseElement();
+		builder.CloseElement();
 	}
 }

@@ -118,127 +118,127 @@ public class LoginScreen : ComponentBase
 	}
 
 
-	protected override void BuildRenderTree(RenderTreeBuilder __builder)
+	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
-		__builder.OpenComponent<PageTitle>(0);
+		builder.OpenComponent<PageTitle>(0);
 		// Sequence 2 belongs to the inner fragment's builder, not this one.
-		__builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddMarkupContent(2, "FenteVex – Metering of Things")));
-		__builder.CloseComponent();
+		builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddMarkupContent(2, "FenteVex – Metering of Things")));
+		builder.CloseComponent();
 
-		__builder.OpenElement(4, "section");
-		__builder.AddAttribute(5, "class", "welcome");
-		__builder.AddAttribute(6, "aria-labelledby", "welcome-title");
+		builder.OpenElement(4, "section");
+		builder.AddAttribute(5, "class", "welcome");
+		builder.AddAttribute(6, "aria-labelledby", "welcome-title");
 		{
-			__builder.OpenElement(7, "div");
-			__builder.AddAttribute(8, "class", "welcome__hero");
+			builder.OpenElement(7, "div");
+			builder.AddAttribute(8, "class", "welcome__hero");
 			{
-				__builder.OpenComponent<BrandMark>(9);
-				__builder.AddComponentParameter(10, "Size", "lg");
-				__builder.AddComponentParameter(11, "Inverse", true);
-				__builder.CloseComponent();
+				builder.OpenComponent<BrandMark>(9);
+				builder.AddComponentParameter(10, "Size", "lg");
+				builder.AddComponentParameter(11, "Inverse", true);
+				builder.CloseComponent();
 
-				__builder.OpenElement(13, "h1");
-				__builder.AddAttribute(14, "id", "welcome-title");
-				__builder.AddAttribute(15, "class", "welcome__title");
-				__builder.AddContent(16, L["Login_Title"]);
-				__builder.CloseElement();
+				builder.OpenElement(13, "h1");
+				builder.AddAttribute(14, "id", "welcome-title");
+				builder.AddAttribute(15, "class", "welcome__title");
+				builder.AddContent(16, L["Login_Title"]);
+				builder.CloseElement();
 
-				__builder.OpenElement(18, "p");
-				__builder.AddAttribute(19, "class", "welcome__text");
-				__builder.AddContent(20, L["Login_Text"]);
-				__builder.CloseElement();
+				builder.OpenElement(18, "p");
+				builder.AddAttribute(19, "class", "welcome__text");
+				builder.AddContent(20, L["Login_Text"]);
+				builder.CloseElement();
 			}
-			__builder.CloseElement();
+			builder.CloseElement();
 
-			__builder.OpenElement(22, "div");
-			__builder.AddAttribute(23, "class", "welcome__body");
+			builder.OpenElement(22, "div");
+			builder.AddAttribute(23, "class", "welcome__body");
 			{
-				__builder.OpenElement(24, "ul");
-				__builder.AddAttribute(25, "class", "features");
-				RenderFeature(__builder, 26, "gauge", L["Login_Feature_Measure"]);
-				RenderFeature(__builder, 36, "chart-column", L["Login_Feature_Charts"]);
-				RenderFeature(__builder, 46, "target", L["Login_Feature_Goals"]);
-				RenderFeature(__builder, 56, "refresh", L["Login_Feature_Sync"]);
-				__builder.CloseElement();
+				builder.OpenElement(24, "ul");
+				builder.AddAttribute(25, "class", "features");
+				RenderFeature(builder, 26, "gauge", L["Login_Feature_Measure"]);
+				RenderFeature(builder, 36, "chart-column", L["Login_Feature_Charts"]);
+				RenderFeature(builder, 46, "target", L["Login_Feature_Goals"]);
+				RenderFeature(builder, 56, "refresh", L["Login_Feature_Sync"]);
+				builder.CloseElement();
 
 				// The "learn more" link and the demo form need a browser; elsewhere they are not
 				// rendered.
 				if (OperatingSystem.IsBrowser())
 				{
-					__builder.OpenElement(65, "a");
-					__builder.AddAttribute(66, "class", "btn btn-tertiary welcome__more");
-					__builder.AddAttribute(67, "href", "info");
-					__builder.AddContent(68, L["Login_LearnMore"]);
-					__builder.OpenComponent<Icon>(70);
-					__builder.AddComponentParameter(71, "Name", "chevron-right");
-					__builder.AddComponentParameter(72, "Size", 18);
-					__builder.CloseComponent();
-					__builder.CloseElement();
+					builder.OpenElement(65, "a");
+					builder.AddAttribute(66, "class", "btn btn-tertiary welcome__more");
+					builder.AddAttribute(67, "href", "info");
+					builder.AddContent(68, L["Login_LearnMore"]);
+					builder.OpenComponent<Icon>(70);
+					builder.AddComponentParameter(71, "Name", "chevron-right");
+					builder.AddComponentParameter(72, "Size", 18);
+					builder.CloseComponent();
+					builder.CloseElement();
 				}
 
-				__builder.OpenElement(73, "button");
-				__builder.AddAttribute(74, "type", "button");
-				__builder.AddAttribute(75, "class", "btn btn-primary btn-wide");
-				__builder.AddAttribute(76, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SignIn));
+				builder.OpenElement(73, "button");
+				builder.AddAttribute(74, "type", "button");
+				builder.AddAttribute(75, "class", "btn btn-primary btn-wide");
+				builder.AddAttribute(76, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SignIn));
 				// Blazor omits the disabled attribute when the value is false.
-				__builder.AddAttribute(77, "disabled", busy);
-				__builder.AddContent(78, L["Login_Button"]);
-				__builder.CloseElement();
+				builder.AddAttribute(77, "disabled", busy);
+				builder.AddContent(78, L["Login_Button"]);
+				builder.CloseElement();
 
 				// A plain form post rather than an event handler, so the demo request is a full
 				// page navigation.
 				if (OperatingSystem.IsBrowser() && demoAvailable)
 				{
-					__builder.OpenElement(79, "form");
-					__builder.AddAttribute(80, "method", "post");
-					__builder.AddAttribute(81, "action", "demo");
-					__builder.AddAttribute(82, "class", "welcome__demo");
-					__builder.OpenElement(83, "input");
-					__builder.AddAttribute(84, "type", "hidden");
-					__builder.AddAttribute(85, "name", "lang");
+					builder.OpenElement(79, "form");
+					builder.AddAttribute(80, "method", "post");
+					builder.AddAttribute(81, "action", "demo");
+					builder.AddAttribute(82, "class", "welcome__demo");
+					builder.OpenElement(83, "input");
+					builder.AddAttribute(84, "type", "hidden");
+					builder.AddAttribute(85, "name", "lang");
 					// Sends the two-letter code of the current UI culture, for example "ca" for
 					// ca-ES.
-					__builder.AddAttribute(86, "value", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
-					__builder.CloseElement();
-					__builder.OpenElement(88, "button");
-					__builder.AddAttribute(89, "type", "submit");
-					__builder.AddAttribute(90, "class", "btn btn-secondary btn-wide");
-					__builder.OpenComponent<Icon>(91);
-					__builder.AddComponentParameter(92, "Name", "sparkles");
-					__builder.AddComponentParameter(93, "Size", 18);
-					__builder.CloseComponent();
-					__builder.AddContent(94, L["Demo_Start"]);
-					__builder.CloseElement();
-					__builder.OpenElement(96, "span");
-					__builder.AddAttribute(97, "class", "welcome__hint");
-					__builder.AddContent(98, L["Demo_StartHint"]);
-					__builder.CloseElement();
-					__builder.CloseElement();
+					builder.AddAttribute(86, "value", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+					builder.CloseElement();
+					builder.OpenElement(88, "button");
+					builder.AddAttribute(89, "type", "submit");
+					builder.AddAttribute(90, "class", "btn btn-secondary btn-wide");
+					builder.OpenComponent<Icon>(91);
+					builder.AddComponentParameter(92, "Name", "sparkles");
+					builder.AddComponentParameter(93, "Size", 18);
+					builder.CloseComponent();
+					builder.AddContent(94, L["Demo_Start"]);
+					builder.CloseElement();
+					builder.OpenElement(96, "span");
+					builder.AddAttribute(97, "class", "welcome__hint");
+					builder.AddContent(98, L["Demo_StartHint"]);
+					builder.CloseElement();
+					builder.CloseElement();
 				}
 
 				if (failed)
 				{
-					__builder.OpenElement(99, "p");
-					__builder.AddAttribute(100, "class", "field-error welcome__error");
-					__builder.AddAttribute(101, "role", "alert");
-					__builder.AddContent(102, L["Common_Error"]);
-					__builder.CloseElement();
+					builder.OpenElement(99, "p");
+					builder.AddAttribute(100, "class", "field-error welcome__error");
+					builder.AddAttribute(101, "role", "alert");
+					builder.AddContent(102, L["Common_Error"]);
+					builder.CloseElement();
 				}
 
-				__builder.OpenElement(103, "p");
-				__builder.AddAttribute(104, "class", "welcome__hint");
-				__builder.AddContent(105, L["Login_SignUpHint"]);
-				__builder.CloseElement();
+				builder.OpenElement(103, "p");
+				builder.AddAttribute(104, "class", "welcome__hint");
+				builder.AddContent(105, L["Login_SignUpHint"]);
+				builder.CloseElement();
 			}
-			__builder.CloseElement();
+			builder.CloseElement();
 		}
-		__builder.CloseElement();
+		builder.CloseElement();
 
-		__builder.OpenComponent<AppDownloads>(107);
-		__builder.AddComponentParameter(108, "Id", "login-downloads");
-		__builder.CloseComponent();
+		builder.OpenComponent<AppDownloads>(107);
+		builder.AddComponentParameter(108, "Id", "login-downloads");
+		builder.CloseComponent();
 
-		__builder.OpenComponent<AppFooter>(110);
-		__builder.CloseComponent();
+		builder.OpenComponent<AppFooter>(110);
+		builder.CloseComponent();
 	}
 }

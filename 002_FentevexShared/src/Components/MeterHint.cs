@@ -53,25 +53,25 @@ public class MeterHint : ComponentBase
 	}
 
 
-	protected override void BuildRenderTree(RenderTreeBuilder __builder)
+	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
 		if (Previous is { } last)
 		{
-			__builder.OpenElement(0, "p");
-			__builder.AddAttribute(1, "class", "meter-hint");
+			builder.OpenElement(0, "p");
+			builder.AddAttribute(1, "class", "meter-hint");
 			{
-				__builder.OpenComponent<Icon>(2);
-				__builder.AddComponentParameter(3, "Name", "gauge");
-				__builder.AddComponentParameter(4, "Size", 16);
-				__builder.CloseComponent();
+				builder.OpenComponent<Icon>(2);
+				builder.AddComponentParameter(3, "Name", "gauge");
+				builder.AddComponentParameter(4, "Size", 16);
+				builder.CloseComponent();
 			}
 			// Literal whitespace between icon and text, kept so inline spacing matches the markup.
-			__builder.AddMarkupContent(5, "\r\n        ");
-			__builder.OpenElement(6, "span");
-			__builder.AddAttribute(7, "class", "meter-hint__body");
-			__builder.OpenElement(8, "span");
-			__builder.AddContent(9, L["Meter_Previous", Display.Value(Field, last.Value), Display.Date(last.At.Date)]);
-			__builder.CloseElement();
+			builder.AddMarkupContent(5, "\r\n        ");
+			builder.OpenElement(6, "span");
+			builder.AddAttribute(7, "class", "meter-hint__body");
+			builder.OpenElement(8, "span");
+			builder.AddContent(9, L["Meter_Previous", Display.Value(Field, last.Value), Display.Date(last.At.Date)]);
+			builder.CloseElement();
 			// Comparison only when a value is entered and At is after that reading.
 			if (Value is { } value && At > last.At)
 			{
@@ -80,29 +80,29 @@ public class MeterHint : ComponentBase
 				var days = PeriodMath.DaysBetween(last.At, At);
 				if (raised < 0)
 				{
-					__builder.OpenElement(10, "span");
-					__builder.AddAttribute(11, "class", "meter-hint__warning");
-					__builder.AddContent(12, L["Meter_Lower"]);
-					__builder.CloseElement();
+					builder.OpenElement(10, "span");
+					builder.AddAttribute(11, "class", "meter-hint__warning");
+					builder.AddContent(12, L["Meter_Lower"]);
+					builder.CloseElement();
 				}
 				else
 				{
-					__builder.OpenElement(13, "span");
-					__builder.OpenElement(14, "strong");
-					__builder.AddContent(15, "+");
-					__builder.AddContent(16, Display.Value(Field, raised));
-					__builder.CloseElement();
+					builder.OpenElement(13, "span");
+					builder.OpenElement(14, "strong");
+					builder.AddContent(15, "+");
+					builder.AddContent(16, Display.Value(Field, raised));
+					builder.CloseElement();
 					// Rate only from one day on; below that, dividing by a fraction would inflate
 					// it. Example: raised 12, days 4, gives 3 per day, with at least one decimal
 					// even if the field has none.
-					__builder.AddContent(17, days >= 1
+					builder.AddContent(17, days >= 1
 						? " · " + L["Meter_PerDay", Display.Value(Field, raised / (decimal)days, Math.Max(1, Field.EffectiveDecimals))]
 						: string.Empty);
-					__builder.CloseElement();
+					builder.CloseElement();
 				}
 			}
-			__builder.CloseElement();
-			__builder.CloseElement();
+			builder.CloseElement();
+			builder.CloseElement();
 		}
 	}
 }

@@ -106,10 +106,10 @@ public partial class ValueInput : ComponentBase
 
         // Unparsable or negative parts count as zero, so "abc" h and 30 min saves 30; an empty
         // hours box beside filled minutes is taken as 0 hours.
-        var ih = int.TryParse(hours, NumberStyles.Integer, CultureInfo.InvariantCulture, out var vh) ? Math.Max(0, vh) : 0;
-        var im = int.TryParse(minutes, NumberStyles.Integer, CultureInfo.InvariantCulture, out var vm) ? Math.Max(0, vm) : 0;
+        var wholeHours = int.TryParse(hours, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedHours) ? Math.Max(0, parsedHours) : 0;
+        var wholeMinutes = int.TryParse(minutes, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMinutes) ? Math.Max(0, parsedMinutes) : 0;
         // Whole minutes: 2 h 15 min becomes 135.
-        return SetAsync(ih * 60 + im);
+        return SetAsync(wholeHours * 60 + wholeMinutes);
     }
 
     /// <summary>

@@ -120,83 +120,83 @@ public class MainLayout : LayoutComponentBase, IDisposable
         themeCallback?.Dispose();
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "app-shell");
-        __builder.AddAttribute(2, "b-ynsvqs3d3z");
-        __builder.OpenComponent<NavHeader>(3);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(4, "\r\n    ");
-        __builder.OpenElement(5, "main");
-        __builder.AddAttribute(6, "class", "app-main");
-        __builder.AddAttribute(7, "b-ynsvqs3d3z");
-        __builder.OpenComponent<ErrorBoundary>(8);
-        __builder.AddAttribute(9, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<AuthorizeView>(10);
-            __builder2.AddAttribute(11, "Authorized", (RenderFragment<AuthenticationState>)((AuthenticationState context) => (RenderTreeBuilder __builder3) => {
-                __builder3.OpenComponent<SessionGate>(12);
-                __builder3.AddAttribute(13, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder4) => {
-                    __builder4.AddContent(14, Body);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "app-shell");
+        builder.AddAttribute(2, "b-ynsvqs3d3z");
+        builder.OpenComponent<NavHeader>(3);
+        builder.CloseComponent();
+        builder.AddMarkupContent(4, "\r\n    ");
+        builder.OpenElement(5, "main");
+        builder.AddAttribute(6, "class", "app-main");
+        builder.AddAttribute(7, "b-ynsvqs3d3z");
+        builder.OpenComponent<ErrorBoundary>(8);
+        builder.AddAttribute(9, "ChildContent", (RenderFragment)((RenderTreeBuilder guarded) => {
+            guarded.OpenComponent<AuthorizeView>(10);
+            guarded.AddAttribute(11, "Authorized", (RenderFragment<AuthenticationState>)((AuthenticationState context) => (RenderTreeBuilder authorized) => {
+                authorized.OpenComponent<SessionGate>(12);
+                authorized.AddAttribute(13, "ChildContent", (RenderFragment)((RenderTreeBuilder gated) => {
+                    gated.AddContent(14, Body);
                 }
                 ));
-                __builder3.CloseComponent();
+                authorized.CloseComponent();
             }));
-            __builder2.AddAttribute(15, "NotAuthorized", (RenderFragment<AuthenticationState>)((AuthenticationState context) => (RenderTreeBuilder __builder3) => {
-                __builder3.OpenComponent<LoginScreen>(16);
-                __builder3.CloseComponent();
+            guarded.AddAttribute(15, "NotAuthorized", (RenderFragment<AuthenticationState>)((AuthenticationState context) => (RenderTreeBuilder signIn) => {
+                signIn.OpenComponent<LoginScreen>(16);
+                signIn.CloseComponent();
             }));
-            __builder2.AddAttribute(17, "Authorizing", (RenderFragment)((RenderTreeBuilder __builder3) => {
-                __builder3.OpenComponent<StateViews>(18);
-                __builder3.AddComponentParameter(19, "Kind", "loading");
-                __builder3.CloseComponent();
+            guarded.AddAttribute(17, "Authorizing", (RenderFragment)((RenderTreeBuilder authorizing) => {
+                authorizing.OpenComponent<StateViews>(18);
+                authorizing.AddComponentParameter(19, "Kind", "loading");
+                authorizing.CloseComponent();
             }
             ));
-            __builder2.CloseComponent();
+            guarded.CloseComponent();
         }
         ));
-        __builder.AddAttribute(20, "ErrorContent", (RenderFragment<Exception>)((Exception context) => (RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<StateViews>(21);
-            __builder2.AddComponentParameter(22, "Kind", "error");
-            __builder2.AddComponentParameter(23, "Message", (string)L["Error_Unhandled"]);
-            __builder2.AddComponentParameter(24, "OnRetry", EventCallback.Factory.Create(this, () => errorBoundary?.Recover()));
-            __builder2.CloseComponent();
+        builder.AddAttribute(20, "ErrorContent", (RenderFragment<Exception>)((Exception context) => (RenderTreeBuilder error) => {
+            error.OpenComponent<StateViews>(21);
+            error.AddComponentParameter(22, "Kind", "error");
+            error.AddComponentParameter(23, "Message", (string)L["Error_Unhandled"]);
+            error.AddComponentParameter(24, "OnRetry", EventCallback.Factory.Create(this, () => errorBoundary?.Recover()));
+            error.CloseComponent();
         }));
         // The captured boundary lets OnParametersSet and the retry button call Recover.
-        __builder.AddComponentReferenceCapture(25, value => errorBoundary = (ErrorBoundary)value);
-        __builder.CloseComponent();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(26, "\r\n\r\n");
-        __builder.OpenComponent<UpdateDialog>(27);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(28, "\r\n\r\n");
+        builder.AddComponentReferenceCapture(25, value => errorBoundary = (ErrorBoundary)value);
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(26, "\r\n\r\n");
+        builder.OpenComponent<UpdateDialog>(27);
+        builder.CloseComponent();
+        builder.AddMarkupContent(28, "\r\n\r\n");
         // The element with id blazor-error-ui is the framework's fallback bar for errors the
         // boundary does not catch. It is hidden until the framework reveals it.
-        __builder.OpenElement(29, "div");
-        __builder.AddAttribute(30, "id", "blazor-error-ui");
-        __builder.AddAttribute(31, "data-nosnippet");
-        __builder.AddAttribute(32, "b-ynsvqs3d3z");
-        __builder.AddContent(33, L["Error_Unhandled"]);
-        __builder.AddMarkupContent(34, "\r\n    ");
-        __builder.OpenElement(35, "a");
+        builder.OpenElement(29, "div");
+        builder.AddAttribute(30, "id", "blazor-error-ui");
+        builder.AddAttribute(31, "data-nosnippet");
+        builder.AddAttribute(32, "b-ynsvqs3d3z");
+        builder.AddContent(33, L["Error_Unhandled"]);
+        builder.AddMarkupContent(34, "\r\n    ");
+        builder.OpenElement(35, "a");
         // The "." link reloads the app from its base path.
-        __builder.AddAttribute(36, "href", ".");
-        __builder.AddAttribute(37, "class", "reload");
-        __builder.AddAttribute(38, "b-ynsvqs3d3z");
-        __builder.AddContent(39, L["Error_Reload"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(40, "\r\n    ");
-        __builder.OpenElement(41, "span");
-        __builder.AddAttribute(42, "class", "dismiss");
-        __builder.AddAttribute(43, "role", "button");
-        __builder.AddAttribute(44, "aria-label", L["Error_Dismiss"]);
-        __builder.AddAttribute(45, "b-ynsvqs3d3z");
-        __builder.OpenComponent<Icon>(46);
-        __builder.AddComponentParameter(47, "Name", "x");
-        __builder.AddComponentParameter(48, "Size", 18);
-        __builder.CloseComponent();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddAttribute(36, "href", ".");
+        builder.AddAttribute(37, "class", "reload");
+        builder.AddAttribute(38, "b-ynsvqs3d3z");
+        builder.AddContent(39, L["Error_Reload"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(40, "\r\n    ");
+        builder.OpenElement(41, "span");
+        builder.AddAttribute(42, "class", "dismiss");
+        builder.AddAttribute(43, "role", "button");
+        builder.AddAttribute(44, "aria-label", L["Error_Dismiss"]);
+        builder.AddAttribute(45, "b-ynsvqs3d3z");
+        builder.OpenComponent<Icon>(46);
+        builder.AddComponentParameter(47, "Name", "x");
+        builder.AddComponentParameter(48, "Size", 18);
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }

@@ -59,7 +59,7 @@ public class SessionGate : ComponentBase, IDisposable
 
     public void Dispose() => Store.Changed -= OnChanged;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Nothing from ChildContent is built until the store has loaded, so pages can assume the
         // data is there.
@@ -67,40 +67,40 @@ public class SessionGate : ComponentBase, IDisposable
         {
             // Sequence numbers 20 and 21 lie outside the range used below. This keeps the loading
             // branch distinct when the renderer diffs against the loaded branch.
-            __builder.OpenComponent<StateViews>(20);
-            __builder.AddComponentParameter(21, "Kind", "loading");
-            __builder.CloseComponent();
+            builder.OpenComponent<StateViews>(20);
+            builder.AddComponentParameter(21, "Kind", "loading");
+            builder.CloseComponent();
             return;
         }
 
         if (isDemo)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "demo-banner");
-            __builder.AddAttribute(2, "role", "note");
-            __builder.OpenComponent<Icon>(3);
-            __builder.AddComponentParameter(4, "Name", "sparkles");
-            __builder.AddComponentParameter(5, "Size", 20);
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(6, "\r\n            ");
-            __builder.OpenElement(7, "span");
-            __builder.OpenElement(8, "strong");
-            __builder.AddContent(9, L["Demo_BannerTitle"]);
-            __builder.CloseElement();
-            __builder.AddContent(10, " ");
-            __builder.AddContent(11, L["Demo_BannerText"]);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(12, "\r\n            ");
-            __builder.OpenElement(13, "button");
-            __builder.AddAttribute(14, "type", "button");
-            __builder.AddAttribute(15, "class", "btn btn-secondary btn-small");
-            __builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, EndDemoAsync));
-            __builder.AddAttribute(17, "disabled", ending);
-            __builder.AddContent(18, L["Demo_End"]);
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "demo-banner");
+            builder.AddAttribute(2, "role", "note");
+            builder.OpenComponent<Icon>(3);
+            builder.AddComponentParameter(4, "Name", "sparkles");
+            builder.AddComponentParameter(5, "Size", 20);
+            builder.CloseComponent();
+            builder.AddMarkupContent(6, "\r\n            ");
+            builder.OpenElement(7, "span");
+            builder.OpenElement(8, "strong");
+            builder.AddContent(9, L["Demo_BannerTitle"]);
+            builder.CloseElement();
+            builder.AddContent(10, " ");
+            builder.AddContent(11, L["Demo_BannerText"]);
+            builder.CloseElement();
+            builder.AddMarkupContent(12, "\r\n            ");
+            builder.OpenElement(13, "button");
+            builder.AddAttribute(14, "type", "button");
+            builder.AddAttribute(15, "class", "btn btn-secondary btn-small");
+            builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, EndDemoAsync));
+            builder.AddAttribute(17, "disabled", ending);
+            builder.AddContent(18, L["Demo_End"]);
+            builder.CloseElement();
+            builder.CloseElement();
         }
 
-        __builder.AddContent(19, ChildContent);
+        builder.AddContent(19, ChildContent);
     }
 }

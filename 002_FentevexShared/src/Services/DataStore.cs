@@ -8,18 +8,18 @@ using NodaTime;
 namespace Fentevex.Shared.Services;
 
 /// <summary>
-/// The client's whole data surface (design §5.2). Holds every category and entry in memory and
-/// serves every list, chart and aggregate out of it (§1 principle 2).
+/// The client's whole data surface. Holds every category and entry in memory and
+/// serves every list, chart and aggregate out of it.
 ///
 /// Every write bumps the clock and refreshes the derived views in the same step, so no caller can
 /// observe a stale figure.
 ///
 /// <para>Pending local changes are handed out by <see cref="TakePending"/> and folded back in,
-/// together with the server's delta, by <see cref="ApplySyncAsync"/> (§5.4). The cursor is taken
+/// together with the server's delta, by <see cref="ApplySyncAsync"/>. The cursor is taken
 /// from each server answer.</para>
 ///
 /// <para>Persisted through <c>ILocalStore</c> after every local change and every applied delta,
-/// under a key per account, so the next launch is an instant display (§8) and one account's data
+/// under a key per account, so the next launch is an instant display and one account's data
 /// never appears under another's name on a shared browser.</para>
 /// </summary>
 public sealed class DataStore
@@ -37,7 +37,7 @@ public sealed class DataStore
     private Dictionary<Guid, CategoryDto> categories = [];
     private Dictionary<Guid, EntryDto> entries = [];
 
-    /// <summary>Changes made here that the server has not answered yet (§5.4). An id leaves this
+    /// <summary>Changes made here that the server has not answered yet. An id leaves this
     /// set only when the exact version we sent comes back; a later edit stays pending.</summary>
     private HashSet<Guid> pendingCategories = [];
     private HashSet<Guid> pendingEntries = [];
@@ -76,7 +76,7 @@ public sealed class DataStore
     /// <summary>When the last successful sync of any kind finished; null if it never has.</summary>
     public Instant? LastSyncAt { get; private set; }
 
-    /// <summary>How many changes are waiting to reach the server (§5.4 visibility).</summary>
+    /// <summary>How many changes are waiting to reach the server.</summary>
     public int PendingCount
     {
         get
@@ -104,12 +104,12 @@ public sealed class DataStore
         }
     }
 
-    /// <summary>The Metering list (§7.6): categories not deleted and not archived.</summary>
+    /// <summary>The Metering list: categories not deleted and not archived.</summary>
     public IReadOnlyList<CategoryDto> ActiveCategories =>
         Categories.Where(c => !c.IsArchived).ToList();
 
     /// <summary>Every entry not yet deleted, across every category — the cross-category card
-    /// feed (§7.2).</summary>
+    /// feed.</summary>
     public IReadOnlyCollection<EntryDto> AllEntries
     {
         get
@@ -128,7 +128,7 @@ public sealed class DataStore
         }
     }
 
-    /// <summary>Null when the entry is unknown or deleted. Values inline (§5.1), so they are one
+    /// <summary>Null when the entry is unknown or deleted. Values inline, so they are one
     /// property read away.</summary>
     public EntryDto? Entry(Guid id)
     {
@@ -185,7 +185,7 @@ public sealed class DataStore
         catch (JsonException)
         {
             // A corrupt snapshot (format drift between builds) starts empty rather than
-            // breaking the app shell — the next successful sync repopulates it (§5.2).
+            // breaking the app shell — the next successful sync repopulates it.
         }
 
         lock (gate)
@@ -209,7 +209,7 @@ public sealed class DataStore
     }
 
     /// <summary>Forgets the current account's data entirely — sign-out, subscription revoked, or
-    /// the server dropping an empty account (§5.2) — and deletes its snapshot.</summary>
+    /// the server dropping an empty account — and deletes its snapshot.</summary>
     public async Task ClearAsync()
     {
         string? key;
@@ -237,8 +237,8 @@ public sealed class DataStore
     }
 
     /// <summary>A category this device just changed or created. The id must already be the one the
-    /// page holds — ids are client-minted (§5.3), never server-assigned — so no remapping step is
-    /// needed; ModifiedAt is this device's clock, the LWW stamp (§5.4). Version and CreatedAt are
+    /// page holds — ids are client-minted, never server-assigned — so no remapping step is
+    /// needed; ModifiedAt is this device's clock, the LWW stamp. Version and CreatedAt are
     /// kept from the stored row when there is one.</summary>
     public Task SaveCategoryAsync(CategoryDto category)
     {
@@ -259,7 +259,7 @@ public sealed class DataStore
         return AfterLocalChangeAsync();
     }
 
-    /// <summary>Soft-delete (§7.4) — the row stays in memory as a tombstone, ready to travel until
+    /// <summary>Soft-delete — the row stays in memory as a tombstone, ready to travel until
     /// the server confirms; the renderer never shows it afterwards, and the entries under it are
     /// dropped locally.</summary>
     public Task DeleteCategoryAsync(Guid id)
@@ -283,7 +283,7 @@ public sealed class DataStore
     }
 
     /// <summary>An entry this device just changed or created. The id must already be the one the
-    /// page held when it captured the form (§5.3), so no remapping is needed. Version is kept from
+    /// page held when it captured the form, so no remapping is needed. Version is kept from
     /// the stored row when there is one.</summary>
     public Task SaveEntryAsync(EntryDto entry)
     {
@@ -343,7 +343,7 @@ public sealed class DataStore
         }
     }
 
-    /// <summary>Folds in one server answer (§5.4): acknowledged sends clear, accepted rows yield to
+    /// <summary>Folds in one server answer: acknowledged sends clear, accepted rows yield to
     /// local edits made since they were sent (LWW), rejected ones stop being resent and are dropped
     /// unless the answer itself carries them, and the delta replaces its ids wholesale. A category
     /// the server reports deleted takes its entries with it.</summary>
@@ -565,7 +565,7 @@ public sealed class DataStore
     }
 
     /// <summary>What the store writes after each change: just enough to render offline from the
-    /// first frame (§8).</summary>
+    /// first frame.</summary>
     private sealed class Snapshot
     {
         /// <summary>
