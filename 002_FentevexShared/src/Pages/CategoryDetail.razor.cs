@@ -54,19 +54,19 @@ public class CategoryDetail : ComponentBase, IDisposable
     private ThemeState Theme { get; set; } = default!;
 
     [Inject]
-    private Fentevex.Shared.Services.IShareService Sharing { get; set; } = default!;
+    private IShareService Sharing { get; set; } = default!;
 
     [Inject]
-    private Fentevex.Shared.Services.IFileSaver Files { get; set; } = default!;
+    private IFileSaver Files { get; set; } = default!;
 
     [Inject]
-    private Fentevex.Shared.Services.FentevexApiClient Api { get; set; } = default!;
+    private FentevexApiClient Api { get; set; } = default!;
 
     [Inject]
-    private Fentevex.Shared.Services.FentevexSession Session { get; set; } = default!;
+    private FentevexSession Session { get; set; } = default!;
 
     [Inject]
-    private Fentevex.Shared.Services.DataStore Store { get; set; } = default!;
+    private DataStore Store { get; set; } = default!;
 
     private string Accent => Theme.Palette.Accent(this.category?.Color);
 
@@ -487,7 +487,7 @@ public class CategoryDetail : ComponentBase, IDisposable
         builder.AddMarkupContent(226, " ");
         builder.OpenElement(227, "span");
         builder.AddAttribute(228, "class", "kpi__value");
-        builder.AddContent(229, Display.Number((long)summary.Entries.Count));
+        builder.AddContent(229, Display.Number(summary.Entries.Count));
         builder.CloseElement();
         if (summary.LastEntry is { } lastEntry)
         {
@@ -1055,10 +1055,10 @@ public class CategoryDetail : ComponentBase, IDisposable
         // and an accessible text. A period keeps the full accent when it is complete or has no
         // coverage at all; only partly covered running periods get the faded colour.
         this.chartPoints = [.. this.periods.Select(p => new ChartPoint(
-            Shared.Services.Display.PeriodShort(this.L, p.Start, unit, withYear),
+            Display.PeriodShort(this.L, p.Start, unit, withYear),
             this.Scale(p.Value),
-            Shared.Services.Display.Value(this.selectedField, p.Value) + (p.IsComplete ? string.Empty : $" · {L["Chart_Running"]}"),
-            $"{Shared.Services.Display.PeriodShort(this.L, p.Start, unit, withYear)}: {Shared.Services.Display.Value(this.selectedField, p.Value)}",
+            Display.Value(this.selectedField, p.Value) + (p.IsComplete ? string.Empty : $" · {L["Chart_Running"]}"),
+            $"{Display.PeriodShort(this.L, p.Start, unit, withYear)}: {Display.Value(this.selectedField, p.Value)}",
             p.IsComplete || p.Coverage == 0 ? accent : open))];
 
         // A toggle field drawn as pie or donut is shown as one yes slice and one no slice over all
@@ -1081,41 +1081,40 @@ public class CategoryDetail : ComponentBase, IDisposable
                     new ChartPoint(
                         this.L["Common_Yes"],
                         yes,
-                        $"{yes} ({Shared.Services.Display.Percent((double)yes / answered.Count)})",
+                        $"{yes} ({Display.Percent((double)yes / answered.Count)})",
                         $"{this.L["Common_Yes"]}: {yes}",
                         accent),
                     new ChartPoint(
                         this.L["Common_No"],
                         no,
-                        $"{no} ({Shared.Services.Display.Percent((double)no / answered.Count)})",
+                        $"{no} ({Display.Percent((double)no / answered.Count)})",
                         $"{this.L["Common_No"]}: {no}",
                         this.Theme.Palette.Muted),
                 ];
         }
 
         // Only complete periods with a value feed the trend fit, so a running period cannot pull
-        // the line. Index and Number hold the opposite of what their names say: Index is the
-        // period and Number its position in the window.
+        // the line.
         var values = this.periods
-            .Select((p, i) => (Index: p, Number: i))
-            .Where(x => x.Index.Value is not null && x.Index.IsComplete)
+            .Select((p, i) => (Period: p, Position: i))
+            .Where(x => x.Period.Value is not null && x.Period.IsComplete)
             .ToList();
         // The fit uses the position within the window as x, so Slope is the change per period of
         // the current unit.
-        var fit = LinearTrend.Fit([.. values.Select(x => ((double)x.Number, (double)x.Index.Value!.Value))]);
+        var fit = LinearTrend.Fit([.. values.Select(x => ((double)x.Position, (double)x.Period.Value!.Value))]);
         // A trend is drawn only for three or more complete periods, and never on pie or donut
         // charts.
         if (fit is not null && values.Count >= 3 && this.category.Chart is not (ChartKind.Pie or ChartKind.Doughnut))
         {
             var trend = new List<ChartPoint>();
             var firstKnown = this.periods.FindIndex(p => p.Value is not null);
-            var first = this.periods[0].Start;
+            var start = this.periods[0].Start;
             // On the live overview (no drill-down, first page) the line runs two periods past the
             // last bar as a forecast; otherwise it stops at the last period.
             var steps = this.drill.Count == 0 && this.pageOffset == 0 ? 2 : 0;
             for (var i = 0; i < this.periods.Count + steps; i++)
             {
-                var label = Shared.Services.Display.PeriodShort(this.L, first, unit, withYear);
+                var label = Display.PeriodShort(this.L, start, unit, withYear);
                 var predicted = (decimal)fit.At(i);
                 // Before the first period with any value the trend point has no value, so the line
                 // starts where data starts. If no period has a value, firstKnown is -1 and every
@@ -1125,9 +1124,9 @@ public class CategoryDetail : ComponentBase, IDisposable
                     : new ChartPoint(
                         label,
                         this.Scale(predicted),
-                        $"{this.L["Chart_Trend"]}: {Shared.Services.Display.Value(this.selectedField, predicted)}",
+                        $"{this.L["Chart_Trend"]}: {Display.Value(this.selectedField, predicted)}",
                         label));
-                first = PeriodMath.Next(first, unit);
+                start = PeriodMath.Next(start, unit);
             }
 
             this.trendPoints = trend;
@@ -1258,12 +1257,12 @@ public class CategoryDetail : ComponentBase, IDisposable
         var lines = new List<string> { $"{this.category.Name} · FenteVex" };
         if (this.summary.Current is { } current)
         {
-            lines.Add($"{Shared.Services.Display.PeriodLabel(this.L, current.Start, this.summary.Unit)}: {Shared.Services.Display.Value(this.summary.Field, current.Value)}");
+            lines.Add($"{Display.PeriodLabel(this.L, current.Start, this.summary.Unit)}: {Display.Value(this.summary.Field, current.Value)}");
         }
 
         if (this.summary.Goal is { } goal)
         {
-            lines.Add($"{this.L["Goal_Target"]} {Shared.Services.Display.Goal(this.L, goal.Goal, goal.Field)} – {Shared.Services.Display.StateText(this.L, goal.State)}");
+            lines.Add($"{this.L["Goal_Target"]} {Display.Goal(this.L, goal.Goal, goal.Field)} – {Display.StateText(this.L, goal.State)}");
         }
 
         foreach (var item in this.records.Take(3))
