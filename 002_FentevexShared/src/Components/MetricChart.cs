@@ -52,11 +52,11 @@ public class MetricChart : ComponentBase, IDisposable
 
 	[Inject] private ThemeState Theme { get; set; }
 
-	private ChartPalette P => Theme.Palette;
+	private ChartPalette Palette => Theme.Palette;
 	/// <summary>
 	/// One accent colour for the series fill, the spline border and the markers.
 	/// </summary>
-	private string Accent => P.Accent(Color);
+	private string Accent => Palette.Accent(Color);
 
 	/// <summary>
 	/// The view is recreated on a theme change rather than updated in place.
@@ -163,7 +163,7 @@ public class MetricChart : ComponentBase, IDisposable
 	};
 
 	/// <summary>
-	/// Integer fields use whole numbers and Number fields use one decimal. With no field type, one
+	/// Yes/no fields use whole numbers and Number fields use one decimal. For any other type, one
 	/// decimal is shown only when some value below 10 in size has a fractional part, such as 2.5;
 	/// otherwise whole numbers are shown.
 	/// </summary>
@@ -200,7 +200,7 @@ public class MetricChart : ComponentBase, IDisposable
 	{
 		get
 		{
-			var colors = P.Series(Color);
+			var colors = Palette.Series(Color);
 			// The palette index counts only the slices that are kept, so colours run on without
 			// gaps where points were dropped.
 			return Points
@@ -266,7 +266,7 @@ public class MetricChart : ComponentBase, IDisposable
 		if (Kind is ChartKind.Pie or ChartKind.Doughnut)
 		{
 			builder.OpenComponent<SfAccumulationChart>(3);
-			builder.AddComponentParameter(4, "Theme", P.ChartTheme);
+			builder.AddComponentParameter(4, "Theme", Palette.ChartTheme);
 			builder.AddComponentParameter(5, "Background", "transparent");
 			builder.AddComponentParameter(6, "Height", Height);
 			builder.AddComponentParameter(7, "EnableAnimation", false);
@@ -280,7 +280,7 @@ public class MetricChart : ComponentBase, IDisposable
 		}
 
 		builder.OpenComponent<SfChart>(10);
-		builder.AddComponentParameter(11, "Theme", P.ChartTheme);
+		builder.AddComponentParameter(11, "Theme", Palette.ChartTheme);
 		builder.AddComponentParameter(12, "Background", "transparent");
 		builder.AddComponentParameter(13, "Height", Height);
 		builder.AddComponentParameter(14, "Width", "100%");
@@ -318,7 +318,7 @@ public class MetricChart : ComponentBase, IDisposable
 				slice.AddComponentParameter(14, "Width", 2d);
 				// The slice border takes the card background colour for the theme, so the gaps
 				// between slices show as spacing.
-				slice.AddComponentParameter(15, "Color", P.IsDark ? "#0E262C" : "#FCFEFD");
+				slice.AddComponentParameter(15, "Color", Palette.IsDark ? "#0E262C" : "#FCFEFD");
 				slice.CloseComponent();
 
 				slice.OpenComponent<AccumulationDataLabelSettings>(16);
@@ -328,13 +328,13 @@ public class MetricChart : ComponentBase, IDisposable
 				slice.AddAttribute(20, "ChildContent", (RenderFragment)(label =>
 				{
 					label.OpenComponent<AccumulationChartDataLabelFont>(21);
-					label.AddComponentParameter(22, "Color", P.Text);
+					label.AddComponentParameter(22, "Color", Palette.Text);
 					label.AddComponentParameter(23, "Size", "12px");
 					label.AddComponentParameter(24, "FontFamily", "Nunito Sans");
 					label.CloseComponent();
 
 					label.OpenComponent<AccumulationChartConnector>(25);
-					label.AddComponentParameter(26, "Color", P.Muted);
+					label.AddComponentParameter(26, "Color", Palette.Muted);
 					label.CloseComponent();
 				}));
 				slice.CloseComponent();
@@ -386,13 +386,13 @@ public class MetricChart : ComponentBase, IDisposable
 			axis.CloseComponent();
 
 			axis.OpenComponent<ChartAxisLabelStyle>(16);
-			axis.AddComponentParameter(17, "Color", P.Text);
+			axis.AddComponentParameter(17, "Color", Palette.Text);
 			axis.AddComponentParameter(18, "Size", "12px");
 			axis.AddComponentParameter(19, "FontFamily", "Nunito Sans");
 			axis.CloseComponent();
 
 			axis.OpenComponent<ChartAxisLineStyle>(20);
-			axis.AddComponentParameter(21, "Color", P.GridLine);
+			axis.AddComponentParameter(21, "Color", Palette.GridLine);
 			axis.CloseComponent();
 		}));
 		builder.CloseComponent();
@@ -423,7 +423,7 @@ public class MetricChart : ComponentBase, IDisposable
 	private void BuildYAxisContent(RenderTreeBuilder axis)
 	{
 		axis.OpenComponent<ChartAxisMajorGridLines>(0);
-		axis.AddComponentParameter(1, "Color", P.GridLine);
+		axis.AddComponentParameter(1, "Color", Palette.GridLine);
 		axis.CloseComponent();
 
 		axis.OpenComponent<ChartAxisLineStyle>(2);
@@ -435,7 +435,7 @@ public class MetricChart : ComponentBase, IDisposable
 		axis.CloseComponent();
 
 		axis.OpenComponent<ChartAxisLabelStyle>(6);
-		axis.AddComponentParameter(7, "Color", P.Text);
+		axis.AddComponentParameter(7, "Color", Palette.Text);
 		axis.AddComponentParameter(8, "Size", "12px");
 		axis.AddComponentParameter(9, "FontFamily", "Nunito Sans");
 		axis.CloseComponent();
@@ -451,7 +451,7 @@ public class MetricChart : ComponentBase, IDisposable
 				lines.AddComponentParameter(13, "Start", target);
 				lines.AddComponentParameter(14, "Size", 2d);
 				lines.AddComponentParameter(15, "SizeType", SizeType.Pixel);
-				lines.AddComponentParameter(16, "Color", P.Goal);
+				lines.AddComponentParameter(16, "Color", Palette.Goal);
 				lines.AddComponentParameter(17, "DashArray", "6,4");
 				lines.AddComponentParameter(18, "ZIndex", ZIndex.Over);
 				lines.AddComponentParameter(19, "Text", L["Chart_Goal"].Value);
@@ -460,7 +460,7 @@ public class MetricChart : ComponentBase, IDisposable
 				lines.AddAttribute(22, "ChildContent", (RenderFragment)(text =>
 				{
 					text.OpenComponent<ChartStriplineTextStyle>(23);
-					text.AddComponentParameter(24, "Color", P.Goal);
+					text.AddComponentParameter(24, "Color", Palette.Goal);
 					text.AddComponentParameter(25, "Size", "11px");
 					text.AddComponentParameter(26, "FontFamily", "Nunito Sans");
 					text.CloseComponent();
@@ -533,7 +533,7 @@ public class MetricChart : ComponentBase, IDisposable
 			builder.AddComponentParameter(35, "Name", L["Chart_Trend"].Value);
 			builder.AddComponentParameter(36, "TooltipMappingName", "Tooltip");
 			builder.AddComponentParameter(37, "Type", ChartSeriesType.Line);
-			builder.AddComponentParameter(38, "Fill", P.Trend);
+			builder.AddComponentParameter(38, "Fill", Palette.Trend);
 			builder.AddComponentParameter(39, "Width", 1.5);
 			builder.AddComponentParameter(40, "DashArray", "4,4");
 			builder.AddComponentParameter(41, "EnableTooltip", true);

@@ -220,7 +220,7 @@ public sealed class ErrorReporter
         {
             // At most 20 entries per request; SendAfterAsync schedules another send while entries
             // remain.
-            batch = queue.Take(20).ToArray();
+            batch = queue.Take(ClientLogRules.MaxEntriesPerRequest).ToArray();
         }
 
         if (batch.Length == 0)

@@ -94,8 +94,7 @@ public class Settings : ComponentBase, IDisposable
             await Preferences.LoadAsync();
             account = await Accounts.GetStateAsync();
             profile = await Api.GetProfileAsync();
-            var list = await Api.GetDevicesAsync();
-            devices = list.ToList();
+            devices = (await Api.GetDevicesAsync()).ToList();
 
             language = Preferences.Language;
             theme = Preferences.Theme;

@@ -64,16 +64,16 @@ public sealed class AppPreferences(
 
     var language = await storage.GetAsync(LanguageKey);
     var theme = await storage.GetAsync(ThemeKey);
-    var time = await storage.GetAsync(TimeZoneKey);
+    var timeZone = await storage.GetAsync(TimeZoneKey);
 
     // True if any key is present, even when its value is later rejected.
-    HasStoredValues = language is not null || theme is not null || time is not null;
+    HasStoredValues = language is not null || theme is not null || timeZone is not null;
 
     Language = language is not null && ProfileRules.Languages.Contains(language) ? language : "system";
     Theme = theme is not null && ProfileRules.Themes.Contains(theme) ? theme : "system";
     // An unknown zone id falls back to automatic here, while the zone property keeps one that
     // stops resolving.
-    TimeZoneSetting = time is not null && (time == Automatic || DateTimeZoneProviders.Tzdb.GetZoneOrNull(time) is not null) ? time : Automatic;
+    TimeZoneSetting = timeZone is not null && (timeZone == Automatic || DateTimeZoneProviders.Tzdb.GetZoneOrNull(timeZone) is not null) ? timeZone : Automatic;
 
     loaded = true;
     await ApplyThemeAsync();
@@ -139,9 +139,9 @@ public sealed class AppPreferences(
     {
       // Imported per call and disposed right after, so no module reference outlives the page.
       await using var module = await js.InvokeAsync<IJSObjectReference>("import", "./_content/Fentevex.Shared/js/app.js");
-      var dataTheme = await module.InvokeAsync<bool>("applyTheme", Theme, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+      var dark = await module.InvokeAsync<bool>("applyTheme", Theme, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
       // The script reports the theme it applied, which the shared state passes on to components.
-      themeState.Set(dataTheme);
+      themeState.Set(dark);
     }
     catch (Exception ex) when (ex is JSException or JSDisconnectedException)
     {

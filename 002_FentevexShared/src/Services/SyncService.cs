@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using Fentevex.Core.Contracts;
 using Fentevex.Core.Metering;
+using Fentevex.Core.Validation;
 
 namespace Fentevex.Shared.Services;
 
@@ -131,7 +132,7 @@ public sealed class SyncService : IAsyncDisposable
             // single call pushes at most 200,000 of each before returning.
             for (var round = 0; round < MaxRounds; round++)
             {
-                (var categories, var entries) = store.TakePending(1000);
+                (var categories, var entries) = store.TakePending(MeteringRules.MaxChangesPerSync);
 
                 var response = await api.SyncAsync(
                     new SyncRequest(store.Cursor, categories, entries),
