@@ -24,9 +24,9 @@ public partial class StringsTests
     private static IEnumerable<string> Keys()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(folder.FullName, "002_FentevexShared")))
+        while (!Directory.Exists(Path.Combine(folder.FullName, "Fentevex.Shared")))
             folder = folder.Parent!;
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(folder.FullName, "002_FentevexShared", "src"), "*.*", SearchOption.AllDirectories)
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(folder.FullName, "Fentevex.Shared", "src"), "*.*", SearchOption.AllDirectories)
                      .Where(f => f.EndsWith(".cs") || f.EndsWith(".razor")))
             foreach (Match match in LiteralKey().Matches(File.ReadAllText(file)))
                 yield return match.Groups[1].Value;
