@@ -45,7 +45,7 @@ public static class MauiProgram
 
         ErrorReportingSetup.AddErrorReporting(builder.Services, AppConfig.ApiBaseUrl, DescribeDevice, new FileErrorReportStore());
 
-        AppPreferences.ApplyCulture(Preferences.Default.Get<string?>("fentevex.language", null));
+        AppPreferences.ApplyCulture(Preferences.Default.Get<string?>(AppPreferences.LanguageStorageKey, null));
 
         builder.Services.AddSingleton<IPushService, UnsupportedPushService>();
 

@@ -7,14 +7,12 @@ namespace Fentevex.Services;
 public sealed class BearerTokenHandler(IAccessTokenProvider tokens,
     HttpMessageHandler inner) : DelegatingHandler(inner)
 {
-    private readonly IAccessTokenProvider _tokens = tokens;
-
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request, CancellationToken cancellationToken)
     {
         // When no token is available the request is still sent, just without an Authorization
         // header, so anonymous endpoints keep working.
-        var token = await _tokens.GetAccessTokenAsync(cancellationToken);
+        var token = await tokens.GetAccessTokenAsync(cancellationToken);
         if (token is not null)
             request.Headers.Authorization = new("Bearer", token);
         return await base.SendAsync(request, cancellationToken);

@@ -1,6 +1,5 @@
 using Fentevex.Core.Contracts;
 using Fentevex.Shared.Services;
-using GitHubUpdateMode = Fentevex.Shared.Services.UpdateMode;
 
 namespace Fentevex.Services;
 
@@ -15,7 +14,7 @@ public sealed class MauiAppUpdater : IAppUpdater
     /// </summary>
     private readonly HttpClient downloads = new() { Timeout = TimeSpan.FromMinutes(15) };
 
-    public GitHubUpdateMode Mode => GitHubUpdateMode.Installer;
+    public UpdateMode Mode => UpdateMode.Installer;
 
     /// <summary>
     /// Only the Windows entry is considered; null means no release is offered.

@@ -10,7 +10,7 @@ public sealed class FileLocalStore : ILocalStore
     /// Every character other than letters, digits, '-' and '.' becomes '_', so "a/b c" maps to
     /// "a_b_c.json"; distinct keys can therefore share one file.
     /// </summary>
-    private static string PathOf(string key) => System.IO.Path.Combine(
+    private static string PathOf(string key) => Path.Combine(
         FileSystem.AppDataDirectory,
         new string([.. key.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '.' ? c : '_')]) + ".json");
 
@@ -48,7 +48,7 @@ public sealed class ShareFileSaver : IFileSaver
     {
         // An existing cached file with the same name is overwritten; the file stays in the cache
         // after sharing.
-        var path = System.IO.Path.Combine(FileSystem.CacheDirectory, fileName);
+        var path = Path.Combine(FileSystem.CacheDirectory, fileName);
         await File.WriteAllTextAsync(path, content);
         await Share.Default.RequestAsync(new ShareFileRequest(fileName,
             new ShareFile(path, contentType)));
@@ -56,7 +56,7 @@ public sealed class ShareFileSaver : IFileSaver
 
     public async Task SaveAsync(string fileName, string contentType, byte[] content)
     {
-        var path = System.IO.Path.Combine(FileSystem.CacheDirectory, fileName);
+        var path = Path.Combine(FileSystem.CacheDirectory, fileName);
         await File.WriteAllBytesAsync(path, content);
         await Share.Default.RequestAsync(new ShareFileRequest(fileName,
             new ShareFile(path, contentType)));
@@ -82,9 +82,6 @@ public sealed class MauiPlatformInfo : IPlatformInfo
 // endpoint.
 public sealed class DevLoginAccountService(HttpClient http, FentevexApiClient api) : IAccountService
 {
-    private readonly HttpClient _http = http;
-    private readonly FentevexApiClient _api = api;
-
     public event Action? Changed;
 
     public async Task<AccountState> GetStateAsync(CancellationToken ct = default)
@@ -93,7 +90,7 @@ public sealed class DevLoginAccountService(HttpClient http, FentevexApiClient ap
         {
             // Network failures count as signed out so the UI can still render; other exceptions
             // propagate.
-            var me = await _api.GetMeAsync(ct);
+            var me = await api.GetMeAsync(ct);
             return me.IsAuthenticated
                 ? new AccountState(true, me.Name, me.Email, me.Id, false, false)
                 : AccountState.Anonymous;
@@ -108,14 +105,14 @@ public sealed class DevLoginAccountService(HttpClient http, FentevexApiClient ap
     {
         // Listeners are notified only after a success status; a failing login throws before
         // Changed fires.
-        using var response = await _http.GetAsync("auth/dev-login");
+        using var response = await http.GetAsync("auth/dev-login");
         response.EnsureSuccessStatusCode();
         Changed?.Invoke();
     }
 
     public async Task LogoutAsync()
     {
-        await _api.LogoutAsync();
+        await api.LogoutAsync();
         Changed?.Invoke();
     }
 }
