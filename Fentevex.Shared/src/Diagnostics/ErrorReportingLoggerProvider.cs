@@ -18,7 +18,7 @@ public sealed class ErrorReportingLoggerProvider(ErrorReporter reporter) : ILogg
     /// <summary>Low level noise stays on the diagnostic device, not the product transport.</summary>
     internal static LogLevel MinimumLevel(string category) => category switch
     {
-        "Fentevex" or ['F', 'e', 'n', 't', 'e', 'v', 'e', 'x', '.', ..] => LogLevel.Warning,
+        var _ when category == "Fentevex" || category.StartsWith("Fentevex.", StringComparison.Ordinal) => LogLevel.Warning,
         var _ when category.StartsWith("System.Net.Http", StringComparison.Ordinal) => LogLevel.None,
         var _ => LogLevel.Error,
     };

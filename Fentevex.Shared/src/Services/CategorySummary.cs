@@ -32,8 +32,8 @@ public sealed record CategorySummary(CategoryDto Category, FieldDto Field, IRead
         // A goal's period overrides the category's own, so the series lines up with goal tracking.
         PeriodUnit unit = category.Goal?.Period ?? category.Period;
 
-        LocalDate lastPeriodStart = PeriodMath.Start(now.Date, unit);
-        LocalDate nextPeriodStart = PeriodMath.Next(lastPeriodStart, unit);
+        LocalDate currentPeriodStart = PeriodMath.Start(now.Date, unit);
+        LocalDate nextPeriodStart = PeriodMath.Next(currentPeriodStart, unit);
         // Stepping back from the exclusive end gives an inclusive start exactly periods units
         // earlier.
         LocalDate from = nextPeriodStart;
